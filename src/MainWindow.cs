@@ -14,7 +14,6 @@ using NorlaZa.Borne.Core;
 using NorlaZa.Borne.Imaging;
 using NorlaZa.Borne.Payment;
 using NorlaZa.Borne.Printing;
-using NorlaZa.Borne.Qr;
 using NorlaZa.Borne.Remote;
 using NorlaZa.Borne.Sharing;
 using NorlaZa.Borne.UI;

@@ -11,10 +11,8 @@ using System.Windows.Controls;
 using System.Windows.Threading;
 using NorlaZa.Borne.Core;
 using NorlaZa.Borne.Camera;
-using NorlaZa.Borne.Capture;
 using NorlaZa.Borne.Imaging;
 using NorlaZa.Borne.Payment;
-using NorlaZa.Borne.Print;
 using NorlaZa.Borne.Remote;
 using NorlaZa.Borne.Sharing;
 

@@ -9,7 +9,6 @@ using System.Windows.Threading;
 using System.Linq;
 using NorlaZa.Borne.Camera;
 using NorlaZa.Borne.Core;
-using NorlaZa.Borne.Hardware;
 
 namespace NorlaZa.Borne;
 

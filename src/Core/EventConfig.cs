@@ -217,3 +217,10 @@ public sealed class ImpressionConfig
     public int LimiteEvenement { get; set; }
     public int ReprisesMax { get; set; } = 1;
 }
+
+/// <summary>Réglages de l'appareil de la borne, recopiés dans l'événement quand il est enregistré.</summary>
+public sealed class ReglagesBorneEvenement
+{
+    public Dictionary<string, long> ReglagesAppareil { get; set; } = new();
+    public bool MiseAuPointAuto { get; set; } = true;
+}

@@ -1,7 +1,6 @@
 using System.Net.Http;
 using System.Text.Json;
 using NorlaZa.Borne.Camera;
-using NorlaZa.Borne.Photos;
 using NorlaZa.Borne.Printing;
 
 namespace NorlaZa.Borne.Core;

@@ -20,3 +20,6 @@ public interface IRemoteHost
     byte[] NewPreview();
     string RustDeskId();
 }
+
+/// <summary>Réglages envoyés par le tableau de bord, dans l'ordre où RemoteAgent les lit.</summary>
+public sealed record RemoteSettings(bool PaymentActive, int PriceCents, int PriceIaCents, bool IaActive, bool PauseActive, string PauseMessage);

@@ -1,5 +1,4 @@
 using NorlaZa.Borne.Core;
-using NorlaZa.Borne.Services;
 
 namespace NorlaZa.Borne.Sharing;
 

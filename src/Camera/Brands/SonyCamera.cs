@@ -35,7 +35,7 @@ internal sealed class SonyCamera : PtpCameraBase
         var open = OpenFirst(CameraBrand.Sony,
             i => i.Manufacturer.Contains("Sony", StringComparison.OrdinalIgnoreCase));
         if (open == null) return null;
-        var cam = new SonyCamera(open.Value.Dev, open.Value.Info);
+        var cam = new SonyCamera(open.Value.Device, open.Value.Info);
         try { cam.Init(); return cam; }
         catch (Exception ex) { Log.Warn("Sony : initialisation impossible : " + ex.Message); cam.Dev.Dispose(); return null; }
     }

@@ -347,7 +347,7 @@ namespace NorlaZa.Borne.Camera.Nikon
                     {
                         switch (code)
                         {
-                            case Ptp.EventObjectAdded:
+                            case Ptp.EvObjectAdded:
                                 pending.Enqueue(arg);
                                 break;
                             case EventNikonObjectAddedInSdram:
@@ -400,7 +400,7 @@ namespace NorlaZa.Borne.Camera.Nikon
                 // The format code is read as a little-endian 16-bit value at offset 4 of the
                 // object info, which is why at least 6 bytes are required.
                 ushort format = BitConverter.ToUInt16(info.Data, 4);
-                if (format != Ptp.FormatExif) { Log.Info($"Objet 0x{handle:X8} ignoré (format 0x{format:X4})."); return null; }
+                if (format != Ptp.FormatExifJpeg) { Log.Info($"Objet 0x{handle:X8} ignoré (format 0x{format:X4})."); return null; }
             }
             MtpResponse r = Call(() => _dev.ExecuteRead(Ptp.OpGetObject, handle));
             // A reply under 1000 bytes is not taken as a photo, and the data must begin with the

@@ -202,7 +202,7 @@ internal static class NikonProbe
             Step("3. ouvert");
 
             Step("4. GetDeviceInfo…");
-            var info2 = device.ExecuteRead(Ptp.GetDeviceInfo);
+            var info2 = device.ExecuteRead(Ptp.OpGetDeviceInfo);
             Step($"4. réponse {Ptp.Describe(info2.Code)}, {info2.Data.Length} octets");
             // Return code 3 means a communication error and matches the text in Describe.
             if (!info2.IsOk) return 3;
@@ -223,7 +223,7 @@ internal static class NikonProbe
 
             Step("6. batterie…");
             // Propriété BatteryLevel (0x5001).
-            var battery = device.ExecuteRead(Ptp.GetDevicePropValue, 0x5001u);
+            var battery = device.ExecuteRead(Ptp.OpGetDevicePropValue, 0x5001u);
             // Only the first byte is shown as a percentage. An empty payload leaves out the value
             // instead of failing.
             Step("6. réponse " + Ptp.Describe(battery.Code)
@@ -236,7 +236,7 @@ internal static class NikonProbe
                 // Only properties listed in the device info are queried, which keeps unsupported
                 // requests away from the driver.
                 if (!dev.Properties.Contains(code)) { Step($"6b. {label} : non proposé"); continue; }
-                var d = device.ExecuteRead(Ptp.GetDevicePropDesc, code);
+                var d = device.ExecuteRead(Ptp.OpGetDevicePropDesc, code);
                 if (!d.IsOk) { Step($"6b. {label} : {Ptp.Describe(d.Code)}"); continue; }
                 try
                 {
