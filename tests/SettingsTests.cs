@@ -101,4 +101,26 @@ public sealed class SettingsTests : IDisposable
         Assert.Equal("", Secret.UnprotectString("pas du base64 !"));
         Assert.Equal("", Secret.UnprotectString(Convert.ToBase64String(new byte[40])));
     }
+
+    [Fact]
+    public void FirstStartInstallsTheDemoEvent_AndAnOlderDemoIsReplacedButNotTheOperatorsEvent()
+    {
+        DefaultAssets.EnsureInstalled();
+        var ev = EventConfig.Load();
+        Assert.Equal(("demo", DefaultAssets.DemoVersion), (ev.Id, ev.VersionDemo));
+        Assert.Equal(ev.Modele, Assert.Single(TemplateConfig.LoadAll()).Identifiant);
+
+        ev.VersionDemo = 1;
+        ev.Nom = "ancienne démo";
+        ev.Save();
+        DefaultAssets.EnsureInstalled();
+        Assert.Equal("Démonstration", EventConfig.Load().Nom);
+
+        ev = EventConfig.Load();
+        ev.Id = "mariage";
+        ev.VersionDemo = 1;
+        ev.Save();
+        DefaultAssets.EnsureInstalled();
+        Assert.Equal("mariage", EventConfig.Load().Id);
+    }
 }
