@@ -106,7 +106,7 @@ public static class PrintRouting
 
     /// <summary>Deposits the composite where Hot Folder Print expects its jobs; copies, paper cut and format
     /// are the DNP software's. Without a hot folder, prints through the PC driver.</summary>
-    public static void Send(PrintRoute route, string compositePath, int copies)
+    public static void Send(PrintRoute route, string compositePath, int copies = 1)
     {
         // Zero or negative copies print nothing, and the print file is not even prepared.
         if (copies < 1)
