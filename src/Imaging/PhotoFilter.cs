@@ -59,7 +59,7 @@ public static class Filters
                 {
                     // Vintage : couleurs adoucies et réchauffées, noirs relevés, comme un tirage passé.
                     var l = 0.299 * r + 0.587 * g + 0.114 * b;
-                    nr = 30 + 0.85 * (0.6 * r + 0.4 * l) + 10;
+                    nr = 40 + 0.85 * (0.6 * r + 0.4 * l);
                     ng = 25 + 0.85 * (0.6 * g + 0.4 * l);
                     nb = 20 + 0.75 * (0.6 * b + 0.4 * l);
                 }
