@@ -67,15 +67,7 @@ public partial class MainWindow : Window, IRemoteHost
     private volatile bool _operatorOpen;
     private FilterVariants _variants;
     private long _scanStartMs;
-    private Creation _creation;
-    private bool _shareBusy;
-    private TaskCompletionSource<int> _formAction;
-    private FormStep _step;
-    private bool _consentSend;
-    private bool _consentAnswers;
-    private bool _consentMarketing;
     private const int FormInactivitySeconds = 90;
-    private System.Windows.Shapes.Rectangle _caret;
     private SessionStore _store;
     private volatile bool _busy;
     private bool _allowClose;
