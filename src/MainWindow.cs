@@ -237,7 +237,7 @@ public partial class MainWindow : IRemoteHost
         // The height keeps the aspect ratio at a fixed width of 480. For example, a 4000×3000
         // photo becomes 480×360.
         var h = (int)Math.Round(src.Height * (double)w / src.Width);
-        using var small = new Bitmap(src, new System.Drawing.Size(w, h));
+        using var small = new System.Drawing.Bitmap(src, new System.Drawing.Size(w, h));
         var file = Path.Combine(Path.GetTempPath(), "boite-apercu.jpg");
         Compositor.SaveJpeg(small, file, 70);
         var bytes = File.ReadAllBytes(file);
