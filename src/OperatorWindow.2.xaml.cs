@@ -480,8 +480,8 @@ public partial class OperatorWindow : Window
     {
         // On an invalid price nothing is written and false is returned, so payment and remote
         // settings stay unchanged.
-        if (!ps(PaymentPriceBox.Text, out var price)
-            || !ps(PaymentPriceIaBox.Text, out var priceIa))
+        if (!TryParsePrice(PaymentPriceBox.Text, out var price)
+            || !TryParsePrice(PaymentPriceIaBox.Text, out var priceIa))
         {
             MessageBox.Show(this, "Tarif invalide (entre 0,10 € et 500 €).", "Paiement");
             return false;

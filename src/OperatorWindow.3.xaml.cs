@@ -11,24 +11,6 @@ namespace NorlaZa.Borne;
 
 public partial class OperatorWindow : Window
 {
-    private sealed class QuestionRow
-    {
-        public string Id { get; set; } = "";
-        public TextBox Label = null!;
-        public Grid Root = null!;
-        public ComboBox Type = null!;
-        public CheckBox Required = null!;
-        public TextBox Options = null!;
-    }
-
-    private sealed class CaseRow
-    {
-        public string Id { get; set; } = "";
-        public TextBox Text = null!;
-        public Grid Root = null!;
-        public CheckBox Required = null!;
-    }
-
     /// <summary>
     /// Links the kiosk to the dashboard with a one-time code; on success the returned key is stored
     /// encrypted and the remote settings are switched on.

@@ -533,4 +533,14 @@ public partial class OperatorWindow
 
     private void OnNewTemplate(object sender, RoutedEventArgs e)
         => OpenTemplateEditor(null);
+
+    /// <summary>Premier ancêtre de type T, en partant de l'élément lui-même (un Run n'est pas un Visual).</summary>
+    private static T? FindParent<T>(DependencyObject? child) where T : DependencyObject
+    {
+        while (child != null && child is not T)
+            child = child is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                ? System.Windows.Media.VisualTreeHelper.GetParent(child)
+                : LogicalTreeHelper.GetParent(child);
+        return child as T;
+    }
 }

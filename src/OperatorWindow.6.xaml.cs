@@ -36,7 +36,7 @@ public partial class OperatorWindow : System.Windows.Window
         _loading = true;
         var config = App.Config;
 
-        HeaderSmiley.Source = Theme.BootheoIcon();
+        HeaderSmiley.Source = Theme.WellarioIcon();
         HeaderBorne.Text = config.NomBorne;
         VersionText.Text = "Boothéo " + App.Version + "\n" + Paths.Root;
 
@@ -202,9 +202,9 @@ public partial class OperatorWindow : System.Windows.Window
     /// driver default.
     /// </summary>
     private static string? GuessPaper(IReadOnlyList<string> papers, bool strip) => strip
-        ? papers.FirstOrDefault(p => IsStripPaper(p) && IsPanoPaper(p))
-          ?? papers.FirstOrDefault(IsPanoPaper)
-        : papers.FirstOrDefault(p => IsStripPaper(p) && !IsPanoPaper(p));
+        ? papers.FirstOrDefault(p => IsStripPaper(p) && IsPostcardPaper(p))
+          ?? papers.FirstOrDefault(IsPostcardPaper)
+        : papers.FirstOrDefault(p => IsStripPaper(p) && !IsPostcardPaper(p));
 
     private void RefreshStatus()
     {
@@ -212,7 +212,7 @@ public partial class OperatorWindow : System.Windows.Window
         CameraStatus.Text = _camera.StatusText;
         CameraStatus.Foreground = cameraReady ? Ok : Error;
         CameraBattery.Text = _camera.BatteryLevel is { } level ? $"Batterie : {level} %" : "";
-        CameraDot.Fill = cameraReady ? Ok : _camera.State == CameraState.Starting ? Warning : Error;
+        CameraDot.Fill = cameraReady ? Ok : _camera.State == CameraState.Searching ? Warning : Error;
         CameraChip.Text = cameraReady ? _camera.DeviceName ?? "Appareil prêt" : "Appareil non détecté";
         RefreshOutboxStatus();
         RefreshRemoteStatus();

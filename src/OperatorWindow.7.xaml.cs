@@ -13,7 +13,7 @@ namespace NorlaZa.Borne;
 public partial class OperatorWindow : Window
 {
     /// <summary>Enregistre tous les réglages. Retourne false si un contrôle bloque (renvoie à la bonne page), sans fermer.</summary>
-    private bool SaveAll(bool close = true)
+    private bool SaveAll(bool confirm = true, bool showMessages = true)
     {
         // Any exception from these steps is caught below, logged and shown to the operator, and
         // the window stays open because the method returns false.
@@ -213,7 +213,7 @@ public partial class OperatorWindow : Window
         {
             // force: true replaces the current event; the window closes only when the install
             // succeeds, otherwise the error is shown and it stays open.
-            Core.DefaultAssets.Install(force: true);
+            Core.DefaultAssets.Install(overwrite: true);
             Close();
         }
         catch (Exception ex)

@@ -49,7 +49,7 @@ public sealed class SimulatedCamera : ICameraDevice
     /// </summary>
     private static readonly Lazy<string> FontName = new(FindFont);
 
-    public static byte[] Render(int width, int height, double t, string label, long quality)
+    public static byte[] Render(int width, int height, double t, string label = "", long quality = 85)
     {
         using var bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
         using (var g = Graphics.FromImage(bmp))
