@@ -376,7 +376,7 @@ public partial class OperatorWindow : Window
                 // Each test writes a new file named with the second, so repeated tests within the
                 // same second share a name.
                 var file = Path.Combine(Paths.Root, "tests", $"test_{type}_{DateTime.Now:yyyyMMdd_HHmmss}.jpg");
-                Imaging.Compositor.Compose(template, photos, false, file, null, null, logoPosition: "bas_droite", eventName: eventName, eventDate: eventDate);
+                Imaging.Compositor.Compose(template, photos, false, file, null, null, "bas_droite", eventName, eventDate);
                 PrintRouting.Send(route, file);
             });
             ui.Item5.Text = $"Envoyée ({template.Nom}) → {route.Describe}.";

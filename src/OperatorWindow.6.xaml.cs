@@ -411,7 +411,7 @@ public partial class OperatorWindow : System.Windows.Window
                 // The file name has one-second resolution, so two test prints within the same
                 // second write the same file.
                 var jpg = System.IO.Path.Combine(Paths.Root, "tests", $"test_{System.DateTime.Now:yyyyMMdd_HHmmss}.jpg");
-                Compositor.Compose(template, photos, false, jpg, logoPath: null, accentBadge: null, logoPosition: "bas_droite", eventName, eventDate);
+                Compositor.Compose(template, photos, false, jpg, null, null, "bas_droite", eventName, eventDate);
                 // A single copy is sent.
                 PrintRouting.Send(route, jpg, 1);
             });
