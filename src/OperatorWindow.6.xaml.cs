@@ -197,8 +197,8 @@ public partial class OperatorWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// For strips, a paper that is both strip and pano is preferred, then any pano paper. For the
-    /// main paper, a strip paper that is not pano is taken. Null lets the caller fall back to the
+    /// For strips, a paper that is both strip and postcard is preferred, then any postcard paper. For the
+    /// main paper, a strip paper that is not postcard is taken. Null lets the caller fall back to the
     /// driver default.
     /// </summary>
     private static string? GuessPaper(IReadOnlyList<string> papers, bool strip) => strip
