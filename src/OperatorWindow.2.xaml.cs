@@ -376,7 +376,7 @@ public partial class OperatorWindow : Window
                 // Each test writes a new file named with the second, so repeated tests within the
                 // same second share a name.
                 var file = Path.Combine(Paths.Root, "tests", $"test_{type}_{DateTime.Now:yyyyMMdd_HHmmss}.jpg");
-                Imaging.Compositor.Compose(template, photos, false, file, null, null, logoPosition: "bas_droite", eventName: eventName, eventDate: eventDate);
+                Imaging.Compositor.Compose(template, photos, false, file, null, null, "bas_droite", eventName, eventDate);
                 PrintRouting.Send(route, file);
             });
             ui.Item5.Text = $"Envoyée ({template.Nom}) → {route.Describe}.";
@@ -480,8 +480,8 @@ public partial class OperatorWindow : Window
     {
         // On an invalid price nothing is written and false is returned, so payment and remote
         // settings stay unchanged.
-        if (!ps(PaymentPriceBox.Text, out var price)
-            || !ps(PaymentPriceIaBox.Text, out var priceIa))
+        if (!TryParsePrice(PaymentPriceBox.Text, out var price)
+            || !TryParsePrice(PaymentPriceIaBox.Text, out var priceIa))
         {
             MessageBox.Show(this, "Tarif invalide (entre 0,10 € et 500 €).", "Paiement");
             return false;
