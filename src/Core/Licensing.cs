@@ -204,7 +204,7 @@ public static class Licensing
             key.ImportFromPem(PublisherKeyPem.AsSpan());
             return key.VerifyData(payload, Convert.FromBase64String(l.Signature), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         }
-        catch (FormatException) { return false; }
+        catch (Exception ex) when (ex is FormatException or CryptographicException) { return false; }
     }
 
     private static void Save()
