@@ -56,7 +56,7 @@ public sealed class CameraService : IDisposable
         Mode = Normalize(mode);
         _thread = new Thread(Loop) { IsBackground = true, Name = "Appareil photo" };
         // MTA : c'est ce que le SDK Nikon exige (STA lui coupe les communications → erreurs subordonnées).
-        _thread.SetApartmentState(ApartmentState.MTA);
+        _thread.TrySetApartmentState(ApartmentState.MTA);
         _thread.Start();
     }
 
