@@ -65,7 +65,7 @@ public sealed class CameraTests : IDisposable
         Assert.Equal(new Size(960, 640), SizeOf(await frames.Task.WaitAsync(TimeSpan.FromSeconds(10))));
     }
 
-    private const string AppNeLoadPas = "App dérive de System.Windows.Application (PresentationFramework absent ici) : App.Config et App.Version ne se chargent pas en test.";
+    private const string AppAbsente = "App dérive de System.Windows.Application (PresentationFramework absent ici) : App.Config et App.Version ne se chargent pas en test.";
 
     [Fact]
     public async Task NikonModeConnectsTheNikon_ReadsBatteryAndASetting_AndDropsItWhenUnplugged()
@@ -86,7 +86,7 @@ public sealed class CameraTests : IDisposable
         Assert.Equal(CameraState.Disconnected, service.State);
     }
 
-    [Fact(Skip = AppNeLoadPas)]
+    [Fact(Skip = AppAbsente)]
     public async Task NikonModeCapturesTheStandInJpeg()
     {
         var camera = Plug(CameraBrand.Nikon);
@@ -128,7 +128,7 @@ public sealed class CameraTests : IDisposable
         Assert.False(lacking.SessionOpen);   // refusé, l'appareil est refermé
     }
 
-    [Fact(Skip = AppNeLoadPas)]
+    [Fact(Skip = AppAbsente)]
     public void NikonProbeSucceedsAgainstTheCameraAndLogsItsSteps_AndReturns2WithNoCamera()
     {
         Plug(CameraBrand.Nikon);
@@ -142,7 +142,7 @@ public sealed class CameraTests : IDisposable
         Assert.Equal(2, NikonProbe.RunProbe());
     }
 
-    [Fact(Skip = AppNeLoadPas)]
+    [Fact(Skip = AppAbsente)]
     public void CameraDiagnosticWritesItsReport()
     {
         Plug(CameraBrand.Nikon);
