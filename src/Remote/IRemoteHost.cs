@@ -17,7 +17,7 @@ public interface IRemoteHost
     void RestartApp();
     void RebootPc();
     void QuitForUpdate();
-    byte[] NewPreview();
+    byte[]? NewPreview();
     string RustDeskId();
 }
 
