@@ -13,6 +13,8 @@ public partial class App
 
     public static bool IsAutotest => false;
 
+    public static NorlaZa.Borne.Remote.RemoteAgent? Remote { get; set; }
+
     public static void TrySaveConfig()
     {
         try { Config.Save(); }

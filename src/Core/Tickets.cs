@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace NorlaZa.Borne.Core;
 
 /// <summary>Réponse du serveur à la vérification en ligne d'un ticket du lieu.</summary>
-public sealed record OnlineTicketResult(string Resultat, string Type, long? Utilise, long? Du, long? Au);
+public sealed record OnlineTicketResult(string Resultat, string? Type, long? Utilise, long? Du, long? Au);
 
 /// <summary>
 /// Tickets d'entrée « offerte ».

@@ -92,7 +92,7 @@ public static class Updater
     /// </summary>
     public static UpdateOffer? Available { get { lock (Gate) return _state.Offre; } }
     public static UpdateOffer? Ready { get { lock (Gate) return _state.Prete; } }
-    public static string LastResult { get { lock (Gate) return _state.DernierResultat; } }
+    public static string? LastResult { get { lock (Gate) return _state.DernierResultat; } }
     public static string? PreviousVersion
     {
         get
