@@ -197,6 +197,14 @@ public sealed class RemoteTests : IDisposable
         Assert.Equal(1, _server.Telechargements("maj/Bootheo-9.9.9.exe.gz"));
     }
 
+    [Fact]
+    public async Task AnUnsignedStoredLicenceOpensNoUpdateChannel()
+    {
+        File.WriteAllText(Path.Combine(Paths.Root, "licence.json"), "{\"Licence\":{\"Cle\":\"CLE-FAUSSE\",\"Signature\":\"c2ln\"}}");
+        Licensing.Load();
+        Assert.Equal("Les mises à jour automatiques sont réservées aux bornes avec une licence active.", await Updater.CheckNowAsync());
+    }
+
     [Theory]
     [InlineData("version", "9.9")]
     [InlineData("sha256", "abc")]
