@@ -110,6 +110,8 @@ public sealed class PartageBorneConfig
     public string? AlbumUrl { get; set; }
     public string? AlbumCle { get; set; }
     public string? BrevoCle { get; set; }
+    /// <summary>Adresse de l'API Brevo.</summary>
+    public string BrevoServeur { get; set; } = "https://api.brevo.com/";
     public string? SmtpServeur { get; set; }
     public int SmtpPort { get; set; } = 587;
     public string SmtpSecurite { get; set; } = "starttls";
@@ -176,6 +178,8 @@ public sealed class IaConfig
     public string Modele { get; set; } = "bytedance/seedream/v5/flash/edit";
     public int DelaiSecondes { get; set; } = 120;
     public string? Cle { get; set; }
+    /// <summary>Adresse du service fal.ai.</summary>
+    public string Serveur { get; set; } = "https://fal.run/";
 }
 
 public sealed class PaiementConfig

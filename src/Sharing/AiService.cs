@@ -70,7 +70,7 @@ public static class AiService
             // Eight seconds bound the probe, so a stalled network is counted as unreachable.
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));
             using var response = Http.Send(
-                new HttpRequestMessage(HttpMethod.Head, "https://fal.run/"), timeout.Token);
+                new HttpRequestMessage(HttpMethod.Head, App.Config.Ia.Serveur), timeout.Token);
             // Toute réponse HTTP prouve que le service est joignable (un 4xx éventuel est sans importance).
             SetReachable(true);
         }
@@ -125,7 +125,7 @@ public static class AiService
             ["output_format"] = "jpeg",
             ["sync_mode"] = true // image renvoyée directement dans la réponse
         };
-        using var request = new HttpRequestMessage(HttpMethod.Post, "https://fal.run/" + modele)
+        using var request = new HttpRequestMessage(HttpMethod.Post, App.Config.Ia.Serveur.TrimEnd('/') + "/" + modele)
         {
             Content = new StringContent(body.ToJsonString(), Encoding.UTF8, "application/json")
         };
@@ -142,7 +142,7 @@ public static class AiService
         {
             // The error body is cut to 300 characters to keep the message shown and logged short.
             var detail = text.Length > 300 ? text[..300] : text;
-            throw new InvalidOperationException(
+            throw new AiServiceException(
                 $"Le service d'IA a refusé la demande ({(int)response.StatusCode}) : {detail}");
         }
         // A successful call proves reachability at once, without waiting for the next probe.

@@ -388,7 +388,7 @@ public sealed partial class Outbox : IDisposable
         if (key.Length == 0) return "Clé API Brevo non renseignée.";
         try
         {
-            using var req = new HttpRequestMessage(HttpMethod.Get, "https://api.brevo.com/v3/account");
+            using var req = new HttpRequestMessage(HttpMethod.Get, App.Config.Partage.BrevoServeur.TrimEnd('/') + "/v3/account");
             req.Headers.Add("api-key", key);
             using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(15));
             using var resp = _http.Send(req, cts.Token);

@@ -1,0 +1,189 @@
+using System.Net;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json.Nodes;
+using NorlaZa.Borne.Core;
+using NorlaZa.Borne.Sharing;
+using NorlaZa.Borne.Tests.Stubs;
+
+namespace NorlaZa.Borne.Tests;
+
+[Collection("data")]
+public sealed class SharingTests : IDisposable
+{
+    private readonly DataFolder _data = new();
+    private readonly EventConfig _ev = new() { Id = "mariage", Nom = "Mariage Léa" };
+    private readonly string _photo;
+    private readonly byte[] _bytes = Enumerable.Range(0, 5000).Select(i => (byte)(i * 7)).ToArray();
+
+    public SharingTests()
+    {
+        App.Config = new BorneConfig();
+        Directory.CreateDirectory(_data.Root);
+        _photo = Path.Combine(_data.Root, "montage.jpg");
+        File.WriteAllBytes(_photo, _bytes);
+    }
+
+    public void Dispose() => _data.Dispose();
+
+    private Creation Photo() => new() { Type = "photo", Fichiers = { _photo } };
+
+    private static void WaitFor(Func<bool> done, int seconds = 20)
+    {
+        var end = DateTime.Now.AddSeconds(seconds);
+        while (!done() && DateTime.Now < end) Thread.Sleep(100);
+        Assert.True(done(), "délai dépassé");
+    }
+
+    [Fact]
+    public async Task QrShare_LocalWifiPageServesThePhotoWithRanges_AndAlbumLinkOnceAnAlbumIsSet()
+    {
+        App.Config.Partage.WifiLocal.Active = true;
+        App.Config.Partage.WifiLocal.Port = LoopbackHttpStub.FreePort();
+        using var share = new ShareService();
+        var c = Photo();
+        var token = share.EnsureShared(c, _ev);
+        Assert.Equal(token, share.EnsureShared(c, _ev));
+        Assert.True(share.CanShowQr);
+        Assert.Null(share.AlbumLink(token));
+
+        var link = share.LocalLink(token)!;
+        using var http = new HttpClient();
+        Assert.Contains($"/m/{token}/0", await http.GetStringAsync(link));
+        var req = new HttpRequestMessage(HttpMethod.Get, link.Replace("/p/", "/m/") + "/0");
+        req.Headers.Range = new RangeHeaderValue(100, 199);
+        using var resp = await http.SendAsync(req);
+        Assert.Equal(HttpStatusCode.PartialContent, resp.StatusCode);
+        Assert.Equal(_bytes[100..200], await resp.Content.ReadAsByteArrayAsync());
+
+        App.Config.Partage.AlbumUrl = "http://127.0.0.1:1/album";
+        App.Config.Partage.AlbumCle = Secret.ProtectString("cle-album");
+        Assert.Equal("http://127.0.0.1:1/album/p/" + token, share.AlbumLink(token));
+    }
+
+    [Fact]
+    public void Email_GoesBySmtpWithPhotoAndSubject_WrongPasswordKeepsItQueued_ThenBrevoDeliversIt()
+    {
+        using var smtp = new SmtpStub("borne", "secret");
+        using var brevo = new BrevoStub("cle-brevo");
+        var p = App.Config.Partage;
+        (p.ModeEmail, p.SmtpServeur, p.SmtpPort, p.SmtpSecurite, p.SmtpUtilisateur, p.SmtpMotDePasse) =
+            ("smtp", "127.0.0.1", smtp.Port, "aucune", "borne", Secret.ProtectString("secret"));
+        using var share = new ShareService();
+        var c = Photo();
+        share.SendEmail(c, _ev, "invite@example.org");
+        Assert.Equal(1, share.Outbox.PendingMessages);
+
+        WaitFor(() => smtp.Messages.Count == 1 && share.Outbox.PendingMessages == 0);
+        var mail = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(smtp.Messages[0].Data)));
+        Assert.Equal("Votre souvenir de Mariage Léa 📸", mail.Subject);
+        Assert.Equal(["invite@example.org"], smtp.Messages[0].To);
+        var attachment = (MimeKit.MimePart)mail.Attachments.Single();
+        using var ms = new MemoryStream();
+        attachment.Content!.DecodeTo(ms);
+        Assert.Equal(_bytes, ms.ToArray());
+
+        p.SmtpMotDePasse = Secret.ProtectString("faux");
+        share.SendEmail(c, _ev, "autre@example.org");
+        WaitFor(() => share.Outbox.LastError.Contains("refusé"));
+        Assert.Equal(1, share.Outbox.PendingMessages);
+        Assert.Single(smtp.Messages);
+
+        (p.ModeEmail, p.BrevoServeur, p.BrevoCle) = ("brevo", brevo.BaseUrl, Secret.ProtectString("cle-brevo"));
+        share.Outbox.Kick();
+        WaitFor(() => brevo.Emails.Count == 1 && share.Outbox.PendingMessages == 0);
+        Assert.Equal("autre@example.org", (string?)brevo.Emails[0]["to"]![0]!["email"]);
+        Assert.Equal(Convert.ToBase64String(_bytes), (string?)brevo.Emails[0]["attachment"]![0]!["content"]);
+    }
+
+    [Fact]
+    public void Sms_ReachesBrevoWithTheNormalisedNumberAndTheAlbumLink()
+    {
+        using var brevo = new BrevoStub("cle-brevo");
+        using var album = new AlbumStub("cle-album", Path.Combine(_data.Root, "album"));
+        var p = App.Config.Partage;
+        (p.BrevoServeur, p.BrevoCle, p.AlbumUrl, p.AlbumCle) =
+            (brevo.BaseUrl, Secret.ProtectString("cle-brevo"), album.BaseUrl, Secret.ProtectString("cle-album"));
+        using var share = new ShareService();
+        var c = Photo();
+        share.SendSms(c, _ev, ShareService.NormalizePhone("06 12 34 56 78")!);
+
+        WaitFor(() => brevo.Sms.Count == 1);
+        Assert.Equal("33612345678", (string?)brevo.Sms[0]["recipient"]);
+        Assert.Contains(share.AlbumLink(share.EnsureShared(c, _ev))!, (string?)brevo.Sms[0]["content"]);
+    }
+
+    [Fact]
+    public void Album_UnreachableJobWaits_ThenIsUploadedWithItsFiles()
+    {
+        var port = LoopbackHttpStub.FreePort();
+        (App.Config.Partage.AlbumUrl, App.Config.Partage.AlbumCle) = ($"http://127.0.0.1:{port}", Secret.ProtectString("cle-album"));
+        using var share = new ShareService();
+        var c = Photo();
+        c.Code = "ABC234";
+        var token = share.EnsureShared(c, _ev);
+        share.Outbox.Kick();
+        WaitFor(() => share.Outbox.LastError.StartsWith("Album injoignable"));
+        Assert.Equal(1, share.Outbox.PendingAlbum);
+        Assert.False(share.Outbox.Online);
+
+        using var album = new AlbumStub("cle-album", Path.Combine(_data.Root, "album"), port);
+        share.Outbox.Kick();
+        WaitFor(() => share.Outbox.PendingAlbum == 0);
+        var upload = album.Uploads.Single();
+        Assert.Equal(token, (string?)upload.Details["Jeton"]);
+        Assert.Equal("ABC234", (string?)upload.Details["Code"]);
+        Assert.Equal(_bytes, File.ReadAllBytes(upload.Files.Single()));
+        Assert.True(share.Outbox.Online);
+    }
+
+    [Fact]
+    public async Task ComptoirFeed_ListsSessionsAndServesMontagesToTheRightCode_AndAnswersDiscovery()
+    {
+        var folder = Path.Combine(_data.Root, "evenement-mariage");
+        Directory.CreateDirectory(Path.Combine(folder, "montages"));
+        Directory.CreateDirectory(Path.Combine(folder, "originaux"));
+        var montage = Path.Combine(folder, "montages", "S1.jpg");
+        File.WriteAllBytes(montage, _bytes);
+        File.WriteAllBytes(Path.Combine(folder, "originaux", "S1_1.jpg"), [1, 2, 3]);
+        foreach (var f in Directory.GetFiles(folder, "*.jpg", SearchOption.AllDirectories))
+            File.SetLastWriteTime(f, DateTime.Now.AddMinutes(-1));
+        ComptoirFeed.SetEvent(folder, _ev);
+        using var feed = new ComptoirFeed();
+        feed.Apply(new ComptoirLienConfig { Actif = true, Port = LoopbackHttpStub.FreePort(), Code = Secret.ProtectString("K7QM-3XRA") });
+        Assert.True(feed.Running);
+
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{feed.Port}/") };
+        http.DefaultRequestHeaders.Add("X-Cle", "k7qm3xra");
+        var list = JsonNode.Parse(await http.GetStringAsync("api/comptoir/seances"))!;
+        Assert.Equal("S1", (string?)list["files"]![0]!["session"]);
+        Assert.Equal("S1_1.jpg", (string?)list["files"]![0]!["originals"]![0]!["name"]);
+        Assert.Equal(_bytes, await http.GetByteArrayAsync("api/comptoir/f/montages/S1.jpg"));
+
+        using var wrong = new HttpRequestMessage(HttpMethod.Get, "api/comptoir/seances");
+        wrong.Headers.Add("X-Cle", "AAAA-BBBB");
+        using var denied = await new HttpClient { BaseAddress = http.BaseAddress }.SendAsync(wrong);
+        Assert.Equal(HttpStatusCode.Unauthorized, denied.StatusCode);
+
+        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        await udp.SendAsync(Encoding.UTF8.GetBytes("WELLARIO-COMPTOIR?"), new IPEndPoint(IPAddress.Loopback, ComptoirFeed.DiscoveryPort));
+        var answer = await udp.ReceiveAsync(new CancellationTokenSource(5000).Token);
+        Assert.Equal(feed.Port, (int?)JsonNode.Parse(answer.Buffer)!["port"]);
+    }
+
+    [Fact]
+    public void GuestInputRules_PhoneEmailPostalCode()
+    {
+        Assert.Equal("33712345678", ShareService.NormalizePhone("+33 7 12 34 56 78"));
+        Assert.Equal("33612345678", ShareService.NormalizePhone("0033 6.12.34.56.78"));
+        Assert.Equal("4915112345678", ShareService.NormalizePhone("+49 151 12345678"));
+        Assert.Null(ShareService.NormalizePhone("01 23 45 67 89"));
+        Assert.Null(ShareService.NormalizePhone("06 12 34"));
+        Assert.Null(ShareService.NormalizePhone(null));
+        Assert.True(ShareService.IsValidEmail(" lea@example.org "));
+        Assert.False(ShareService.IsValidEmail("lea@example"));
+        Assert.True(ShareService.IsValidPostalCode("29200"));
+        Assert.False(ShareService.IsValidPostalCode("2920"));
+    }
+}
