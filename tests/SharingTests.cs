@@ -173,6 +173,35 @@ public sealed class SharingTests : IDisposable
     }
 
     [Fact]
+    public async Task AiPhoto_FalStandInReturnsTheImageItMade_AndAServerErrorBecomesAiServiceException()
+    {
+        using var fal = new FalStub("cle-fal");
+        (App.Config.Ia.Serveur, App.Config.Ia.Cle) = (fal.BaseUrl, Secret.ProtectString("cle-fal"));
+        byte[] jpeg;
+        using (var bmp = new System.Drawing.Bitmap(40, 30))
+        {
+            using (var g = System.Drawing.Graphics.FromImage(bmp)) g.Clear(System.Drawing.Color.Red);
+            using var ms = new MemoryStream();
+            bmp.Save(ms, System.Drawing.Imaging.ImageFormat.Jpeg);
+            jpeg = ms.ToArray();
+        }
+
+        var result = await AiService.TransformAsync(jpeg, "Peins en bleu.", false, CancellationToken.None);
+        using (var back = new System.Drawing.Bitmap(new MemoryStream(result)))
+        {
+            var px = back.GetPixel(20, 15);
+            Assert.True(px.R < 40 && px.G > 200 && px.B > 200, px.ToString());
+        }
+        Assert.Equal(App.Config.Ia.Modele, fal.LastModel);
+        Assert.Equal("Peins en bleu.", fal.LastPrompt);
+
+        App.Config.Ia.Cle = Secret.ProtectString("mauvaise");
+        var ex = await Assert.ThrowsAsync<AiServiceException>(() => AiService.TransformAsync(jpeg, "x", false, CancellationToken.None));
+        Assert.Contains("401", ex.Message);
+        Assert.Contains("Invalid API key", ex.Message);
+    }
+
+    [Fact]
     public void GuestInputRules_PhoneEmailPostalCode()
     {
         Assert.Equal("33712345678", ShareService.NormalizePhone("+33 7 12 34 56 78"));
