@@ -493,6 +493,8 @@ public partial class MainWindow : Window, IRemoteHost
         // the session continues anyway.
         await WaitFirstFrameAsync(TimeSpan.FromSeconds(6));
         ThrowIfCancelled();
+        if (chooseFilter) await ChooseFilterAsync();
+        ThrowIfCancelled();
     }
 
     /// <summary>Remet le filtre au choix du formulaire avant chaque nouvelle photo.</summary>

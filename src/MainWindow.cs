@@ -248,7 +248,7 @@ public partial class MainWindow : IRemoteHost
     }
 
     /// <summary>Identifiant RustDesk du poste (tableau de bord), ou "" si indisponible.</summary>
-    public string RustDeskId() => RustDeskBridge.Id();
+    public string RustDeskId() => RustDeskBridge.Id() ?? "";
 
     // ---------------------------------------------------------------
     // Choix du filtre — proposés à l'invitée (accueil OU tableau de bord)
