@@ -36,7 +36,7 @@ public partial class OperatorWindow : System.Windows.Window
         _loading = true;
         var config = App.Config;
 
-        HeaderSmiley.Source = Theme.BootheoIcon();
+        HeaderSmiley.Source = Theme.WellarioIcon();
         HeaderBorne.Text = config.NomBorne;
         VersionText.Text = "Boothéo " + App.Version + "\n" + Paths.Root;
 
@@ -197,14 +197,14 @@ public partial class OperatorWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// For strips, a paper that is both strip and pano is preferred, then any pano paper. For the
-    /// main paper, a strip paper that is not pano is taken. Null lets the caller fall back to the
+    /// For strips, a paper that is both strip and postcard is preferred, then any postcard paper. For the
+    /// main paper, a strip paper that is not postcard is taken. Null lets the caller fall back to the
     /// driver default.
     /// </summary>
     private static string? GuessPaper(IReadOnlyList<string> papers, bool strip) => strip
-        ? papers.FirstOrDefault(p => IsStripPaper(p) && IsPanoPaper(p))
-          ?? papers.FirstOrDefault(IsPanoPaper)
-        : papers.FirstOrDefault(p => IsStripPaper(p) && !IsPanoPaper(p));
+        ? papers.FirstOrDefault(p => IsStripPaper(p) && IsPostcardPaper(p))
+          ?? papers.FirstOrDefault(IsPostcardPaper)
+        : papers.FirstOrDefault(p => IsStripPaper(p) && !IsPostcardPaper(p));
 
     private void RefreshStatus()
     {
@@ -212,7 +212,7 @@ public partial class OperatorWindow : System.Windows.Window
         CameraStatus.Text = _camera.StatusText;
         CameraStatus.Foreground = cameraReady ? Ok : Error;
         CameraBattery.Text = _camera.BatteryLevel is { } level ? $"Batterie : {level} %" : "";
-        CameraDot.Fill = cameraReady ? Ok : _camera.State == CameraState.Starting ? Warning : Error;
+        CameraDot.Fill = cameraReady ? Ok : _camera.State == CameraState.Searching ? Warning : Error;
         CameraChip.Text = cameraReady ? _camera.DeviceName ?? "Appareil prêt" : "Appareil non détecté";
         RefreshOutboxStatus();
         RefreshRemoteStatus();
@@ -411,7 +411,7 @@ public partial class OperatorWindow : System.Windows.Window
                 // The file name has one-second resolution, so two test prints within the same
                 // second write the same file.
                 var jpg = System.IO.Path.Combine(Paths.Root, "tests", $"test_{System.DateTime.Now:yyyyMMdd_HHmmss}.jpg");
-                Compositor.Compose(template, photos, false, jpg, logoPath: null, accentBadge: null, logoPosition: "bas_droite", eventName, eventDate);
+                Compositor.Compose(template, photos, false, jpg, null, null, "bas_droite", eventName, eventDate);
                 // A single copy is sent.
                 PrintRouting.Send(route, jpg, 1);
             });

@@ -139,6 +139,37 @@ public sealed class SharingTests : IDisposable
     }
 
     [Fact]
+    public void GdprRegister_AddCountExportDelete_AndStartupCleanupPurgesAfterRetention()
+    {
+        ConsentRegister.Add(_ev.Id, new ConsentEntry { Canal = "email", Email = "lea@example.org", ConsentementEnvoi = true, ConsentementMarketing = true, Borne = "B1" });
+        ConsentRegister.Add(_ev.Id, new ConsentEntry { Canal = "email", Email = "envoi.seul@example.org", ConsentementEnvoi = true });
+        ConsentRegister.Add(_ev.Id, new ConsentEntry { Canal = "qr", Email = "cache@example.org", ConsentementQuestionnaire = true, Reponses = { ["code_postal"] = "29200" } });
+        Assert.Equal(3, ConsentRegister.Count(_ev.Id));
+
+        var csv = Path.Combine(_data.Root, "export.csv");
+        Assert.Equal(2, ConsentRegister.ExportCsv(_ev.Id, _ev.Questionnaire, csv));
+        var lines = File.ReadAllLines(csv);
+        Assert.Equal("date;heure;canal;email;telephone;prenom;email;code_postal;consentement_envoi;consentement_reponses;consentement_informations;borne", lines[0]);
+        Assert.Contains(";email;lea@example.org;;;;;oui;non;oui;B1", lines[1]);
+        Assert.Contains(";qr;;;;;29200;non;oui;non;", lines[2]);
+        Assert.Equal(3, lines.Length);
+
+        ConsentRegister.DeleteEvent(_ev.Id);
+        Assert.Equal(0, ConsentRegister.Count(_ev.Id));
+
+        ConsentRegister.Add(_ev.Id, new ConsentEntry { Jeton = "expire", Expire = DateTime.Now.AddMinutes(-1) });
+        ConsentRegister.Add(_ev.Id, new ConsentEntry { Jeton = "ancien", Date = DateTime.Now.AddDays(-31) });
+        ConsentRegister.Add(_ev.Id, new ConsentEntry { Jeton = "garde", Expire = DateTime.Now.AddDays(1) });
+        using var share = new ShareService();
+        var token = share.EnsureShared(Photo(), _ev);
+        var index = Path.Combine(_data.Root, "partages", token + ".json");
+        File.SetLastWriteTime(index, DateTime.Now.AddDays(-91));
+        share.Cleanup(_ev);
+        Assert.Equal("garde", ConsentRegister.ReadAll(_ev.Id).Single().Jeton);
+        Assert.False(File.Exists(index));
+    }
+
+    [Fact]
     public async Task ComptoirFeed_ListsSessionsAndServesMontagesToTheRightCode_AndAnswersDiscovery()
     {
         var folder = Path.Combine(_data.Root, "evenement-mariage");

@@ -109,7 +109,7 @@ public sealed partial class ShareService : IDisposable
     /// <summary>Ménage RGPD au démarrage : registre des accords et liens de la page Wi-Fi locale.</summary>
     public void Cleanup(EventConfig ev)
     {
-        //MERGE ConsentRegister.Purge(ev.Partage.ConservationDonneesJours);
+        ConsentRegister.Purge(ev.Partage.ConservationDonneesJours);
         _local.Cleanup(ev.Partage.ConservationAlbumJours);
     }
 
