@@ -48,7 +48,8 @@ public sealed class SharingTests : IDisposable
         Assert.True(share.CanShowQr);
         Assert.Null(share.AlbumLink(token));
 
-        var link = share.LocalLink(token)!;
+        // The phone reaches the kiosk at its Wi-Fi address; the test goes through loopback to the same server.
+        var link = new UriBuilder(share.LocalLink(token)!) { Host = "127.0.0.1" }.ToString();
         using var http = new HttpClient();
         Assert.Contains($"/m/{token}/0", await http.GetStringAsync(link));
         var req = new HttpRequestMessage(HttpMethod.Get, link.Replace("/p/", "/m/") + "/0");

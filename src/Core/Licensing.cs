@@ -50,7 +50,6 @@ public static class Licensing
 
     private const int TrialDays = 14;
     private const double CheckDays = 7, GraceDays = 30;
-    private const string PublisherKeyPem = "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE3iQQOJ/y31SKt7c0oIXHYwTU33zO\r\nDhM970eDr91zJuNvhrXMCISEqP4pUTJ4L3fw7Otn1D51OzJjU+BCEG6IeA==\r\n-----END PUBLIC KEY-----";
 
     private static readonly object Gate = new();
     private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(20) };
@@ -201,7 +200,7 @@ public static class Licensing
         {
             var payload = Encoding.UTF8.GetBytes($"bootheo-licence\n{l.Cle}\n{MachineId}\n{string.Join(",", l.Options)}\n{l.Emis}");
             using var key = ECDsa.Create();
-            key.ImportFromPem(PublisherKeyPem.AsSpan());
+            key.ImportFromPem(Updates.Updater.PublicKeyPem.AsSpan());
             return key.VerifyData(payload, Convert.FromBase64String(l.Signature), HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence);
         }
         catch (Exception ex) when (ex is FormatException or CryptographicException) { return false; }

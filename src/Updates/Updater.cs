@@ -26,7 +26,7 @@ public static class Updater
     /// Publisher ECDSA public key (P-256 SPKI in PEM) used by VerifySignature; replacing it makes
     /// every package signed with the old key fail verification.
     /// </summary>
-    const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE3iQQOJ/y31SKt7c0oIXHYwTU33zO\r\nDhM970eDr91zJuNvhrXMCISEqP4pUTJ4L3fw7Otn1D51OzJjU+BCEG6IeA==\r\n-----END PUBLIC KEY-----";
+    internal const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAE3iQQOJ/y31SKt7c0oIXHYwTU33zO\r\nDhM970eDr91zJuNvhrXMCISEqP4pUTJ4L3fw7Otn1D51OzJjU+BCEG6IeA==\r\n-----END PUBLIC KEY-----";
     /// <summary>
     /// Upper bound for both the unpacked program size and, when the offer gives no gzip size, the
     /// downloaded package size: 700 MiB = 734,003,200 bytes.
