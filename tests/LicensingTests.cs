@@ -14,7 +14,7 @@ public sealed class LicensingTests : IDisposable
     public async Task FreshKioskIsOnTrial_AndTheStandInServerRefusesTheKey()
     {
         using var server = new LicenceServer();
-        App.Config.ServeurLicences = server.Url;
+        App.Config.ServeurLicences = server.BaseUrl;
         Licensing.Load();
         Assert.Equal((Licensing.State.Trial, 14, true), (Licensing.Status, Licensing.TrialDaysLeft, Licensing.Has("ia")));
 

@@ -42,9 +42,9 @@ public sealed class RemoteTests : IDisposable
     /// <summary>Appairage par le code, rangé comme le fait la page « Contrôle à distance ».</summary>
     private void Pair()
     {
-        var (id, key, name) = RemoteAgent.Pair(_server.Url, _server.Code);
+        var (id, key, name) = RemoteAgent.Pair(_server.BaseUrl, _server.Code);
         var distance = App.Config.Distance;
-        distance.Url = _server.Url;
+        distance.Url = _server.BaseUrl;
         distance.BorneId = id;
         distance.Cle = Secret.ProtectString(key);
         distance.NomDistant = name;
@@ -72,7 +72,7 @@ public sealed class RemoteTests : IDisposable
         Assert.Equal(_server.SecretDe(saved.BorneId!), Secret.UnprotectString(saved.Cle));
         Assert.DoesNotContain(Secret.UnprotectString(saved.Cle), File.ReadAllText(Paths.ConfigFile));
 
-        var refused = Assert.Throws<InvalidOperationException>(() => RemoteAgent.Pair(_server.Url, "ZZZZZZZZZ"));
+        var refused = Assert.Throws<InvalidOperationException>(() => RemoteAgent.Pair(_server.BaseUrl, "ZZZZZZZZZ"));
         Assert.Equal("Code de connexion inconnu ou expiré.", refused.Message);
         Assert.Contains("https://", Assert.Throws<InvalidOperationException>(() => RemoteAgent.Pair("http://borne.example/", _server.Code)).Message);
     }

@@ -6,14 +6,14 @@
 // port, started by the tests; it keeps what it receives so that a test can read it.
 using System.Globalization;
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
+using NorlaZa.Borne.Tests.Stubs;
 
 namespace NorlaZa.Borne.Stubs;
 
-public sealed class DashboardServer : IDisposable
+public sealed class DashboardServer : LoopbackHttpStub
 {
     /// <summary>Un ticket du lieu, tel que le tableau de bord le connaît (code en clair).</summary>
     public sealed class TicketLieu
@@ -25,7 +25,6 @@ public sealed class DashboardServer : IDisposable
         public long? Utilise { get; set; }
     }
 
-    private readonly HttpListener _listener = new();
     private readonly object _gate = new();
     private readonly Dictionary<string, string> _secrets = new();
     private readonly Dictionary<string, long> _lastTs = new();
@@ -38,7 +37,6 @@ public sealed class DashboardServer : IDisposable
     private readonly Dictionary<string, int> _telechargements = new();
     private long _nextOrder = 1;
 
-    public string Url { get; }
     /// <summary>Code de connexion à 9 caractères que le tableau de bord affiche pour une nouvelle borne.</summary>
     public string Code { get; } = new(RandomNumberGenerator.GetItems("ABCDEFGHJKMNPQRSTUVWXYZ23456789".AsSpan(), 9));
     public string Nom { get; set; } = "Borne de l'entrée";
@@ -61,26 +59,6 @@ public sealed class DashboardServer : IDisposable
     public string[] TicketsVerifies { get { lock (_gate) return _ticketsVerifies.ToArray(); } }
     public int Telechargements(string path) { lock (_gate) return _telechargements.GetValueOrDefault(path); }
     public string? SecretDe(string borneId) { lock (_gate) return _secrets.GetValueOrDefault(borneId); }
-
-    public DashboardServer()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/";
-        _listener.Prefixes.Add(Url);
-        _listener.Start();
-        _ = Task.Run(async () =>
-        {
-            while (_listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = await _listener.GetContextAsync(); } catch { break; }
-                _ = Task.Run(() => Handle(ctx));
-            }
-        });
-    }
 
     /// <summary>Ordre pour la borne (type et ses champs) ; rend son numéro.</summary>
     public long AjouterOrdre(JsonObject ordre)
@@ -116,46 +94,46 @@ public sealed class DashboardServer : IDisposable
         lock (_gate) _ordres.Add(_tousOrdres[id]);
     }
 
-    private void Handle(HttpListenerContext ctx)
+    protected override void Handle(HttpListenerRequest request, HttpListenerResponse response)
     {
         try
         {
-            var req = ctx.Request;
+            var req = request;
             var path = req.RawUrl!.TrimStart('/');
             string body;
             using (var reader = new StreamReader(req.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
             var page = path.Split('?')[0];
             switch (page)
             {
-                case "api/appairage.php": Pair(ctx, body); break;
-                case "api/borne.php": Signed(ctx, path, body, false, Heartbeat); break;
-                case "api/ticket-borne.php": Signed(ctx, path, body, true, CheckTicket); break;
-                case "api/pack.php": Signed(ctx, path, body, false, (_, _) => SendPack(ctx, path)); break;
-                default: SendFile(ctx, page); break;
+                case "api/appairage.php": Pair(request, response, body); break;
+                case "api/borne.php": Signed(request, response, path, body, false, Heartbeat); break;
+                case "api/ticket-borne.php": Signed(request, response, path, body, true, CheckTicket); break;
+                case "api/pack.php": Signed(request, response, path, body, false, (_, _) => SendPack(request, response, path)); break;
+                default: SendFile(request, response, page); break;
             }
         }
-        catch (Exception ex) { try { Send(ctx.Response, 500, new JsonObject { ["ok"] = false, ["erreur"] = ex.Message }.ToJsonString()); } catch { } }
+        catch (Exception ex) { try { Reply(response, 500, new JsonObject { ["ok"] = false, ["erreur"] = ex.Message }.ToJsonString()); } catch { } }
     }
 
-    private void Pair(HttpListenerContext ctx, string body)
+    private void Pair(HttpListenerRequest request, HttpListenerResponse response, string body)
     {
         var code = JsonNode.Parse(body)?["code"]?.GetValue<string>() ?? "";
         if (code != Code)
         {
-            Send(ctx.Response, 404, new JsonObject { ["ok"] = false, ["erreur"] = "Code de connexion inconnu ou expiré." }.ToJsonString());
+            Reply(response, 404, new JsonObject { ["ok"] = false, ["erreur"] = "Code de connexion inconnu ou expiré." }.ToJsonString());
             return;
         }
         var id = "b" + RandomNumberGenerator.GetHexString(8, true);
         var secret = RandomNumberGenerator.GetHexString(40, true);
         lock (_gate) _secrets[id] = secret;
-        Send(ctx.Response, 200, new JsonObject { ["ok"] = true, ["id"] = id, ["secret"] = secret, ["nom"] = Nom }.ToJsonString());
+        Reply(response, 200, new JsonObject { ["ok"] = true, ["id"] = id, ["secret"] = secret, ["nom"] = Nom }.ToJsonString());
     }
 
     /// <summary>Requête signée : vérifie la borne, sa signature et son horodatage, puis répond ce que
     /// <paramref name="answer"/> ajoute à la réponse, signée à son tour. Sans réponse JSON (pack), answer rend null.</summary>
-    private void Signed(HttpListenerContext ctx, string path, string body, bool ticketChannel, Func<JsonObject, string, JsonObject?> answer)
+    private void Signed(HttpListenerRequest request, HttpListenerResponse response, string path, string body, bool ticketChannel, Func<JsonObject, string, JsonObject?> answer)
     {
-        var req = ctx.Request;
+        var req = request;
         var id = req.Headers["X-Borne-Id"] ?? "";
         var tsText = req.Headers["X-Horodatage"] ?? "";
         string? secret;
@@ -163,7 +141,7 @@ public sealed class DashboardServer : IDisposable
         if (secret is null || !long.TryParse(tsText, NumberStyles.None, CultureInfo.InvariantCulture, out var ts)
             || Hmac(secret, $"{tsText}\n{req.HttpMethod}\n{path}\n{body}") != (req.Headers["X-Signature"] ?? ""))
         {
-            Send(ctx.Response, 401, new JsonObject { ["ok"] = false, ["erreur"] = "Signature de la borne invalide." }.ToJsonString());
+            Reply(response, 401, new JsonObject { ["ok"] = false, ["erreur"] = "Signature de la borne invalide." }.ToJsonString());
             return;
         }
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
@@ -185,9 +163,9 @@ public sealed class DashboardServer : IDisposable
         }
         var text = reply.ToJsonString();
         var replyTs = now.ToString(CultureInfo.InvariantCulture);
-        ctx.Response.Headers["X-Horodatage"] = replyTs;
-        ctx.Response.Headers["X-Signature"] = Hmac(FalsifierReponses ? "autre-cle" : secret, replyTs + "\n" + text);
-        Send(ctx.Response, 200, text);
+        response.Headers["X-Horodatage"] = replyTs;
+        response.Headers["X-Signature"] = Hmac(FalsifierReponses ? "autre-cle" : secret, replyTs + "\n" + text);
+        Reply(response, 200, text);
     }
 
     private JsonObject? Heartbeat(JsonObject reply, string body)
@@ -249,20 +227,20 @@ public sealed class DashboardServer : IDisposable
         return reply;
     }
 
-    private JsonObject? SendPack(HttpListenerContext ctx, string path)
+    private JsonObject? SendPack(HttpListenerRequest request, HttpListenerResponse response, string path)
     {
         var id = long.Parse(path.Split("ordre=")[1], CultureInfo.InvariantCulture);
         byte[]? zip;
         lock (_gate) zip = _packs.GetValueOrDefault(id);
-        if (zip is null) { Send(ctx.Response, 404, "{\"ok\":false,\"erreur\":\"Pack introuvable.\"}"); return null; }
-        ctx.Response.ContentType = "application/zip";
-        ctx.Response.ContentLength64 = zip.Length;
-        ctx.Response.OutputStream.Write(zip);
-        ctx.Response.Close();
+        if (zip is null) { Reply(response, 404, "{\"ok\":false,\"erreur\":\"Pack introuvable.\"}"); return null; }
+        response.ContentType = "application/zip";
+        response.ContentLength64 = zip.Length;
+        response.OutputStream.Write(zip);
+        response.Close();
         return null;
     }
 
-    private void SendFile(HttpListenerContext ctx, string path)
+    private void SendFile(HttpListenerRequest request, HttpListenerResponse response, string path)
     {
         byte[]? data;
         lock (_gate)
@@ -270,28 +248,13 @@ public sealed class DashboardServer : IDisposable
             data = Fichiers.GetValueOrDefault(path);
             if (data is not null) _telechargements[path] = _telechargements.GetValueOrDefault(path) + 1;
         }
-        if (data is null) { Send(ctx.Response, 404, "{\"ok\":false,\"erreur\":\"Introuvable.\"}"); return; }
-        ctx.Response.ContentType = "application/gzip";
-        ctx.Response.ContentLength64 = data.Length;
-        ctx.Response.OutputStream.Write(data);
-        ctx.Response.Close();
-    }
-
-    private static void Send(HttpListenerResponse response, int status, string json)
-    {
-        var bytes = Encoding.UTF8.GetBytes(json);
-        response.StatusCode = status;
-        response.ContentType = "application/json; charset=utf-8";
-        response.ContentLength64 = bytes.Length;
-        response.OutputStream.Write(bytes);
+        if (data is null) { Reply(response, 404, "{\"ok\":false,\"erreur\":\"Introuvable.\"}"); return; }
+        response.ContentType = "application/gzip";
+        response.ContentLength64 = data.Length;
+        response.OutputStream.Write(data);
         response.Close();
     }
 
     private static string Hmac(string secret, string message) =>
         Convert.ToHexString(HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.UTF8.GetBytes(message))).ToLowerInvariant();
-
-    public void Dispose()
-    {
-        try { _listener.Stop(); _listener.Close(); } catch { }
-    }
 }
