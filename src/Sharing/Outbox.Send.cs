@@ -74,12 +74,19 @@ public sealed partial class Outbox
         }
     }
 
-    /// <summary>Refus du serveur pour un message : un essai de plus, puis echecs ou attente.</summary>
+    /// <summary>
+    /// Refus du serveur pour un message (SMTP ou Brevo) : un essai de plus. Un refus définitif va
+    /// dans echecs au troisième essai compté, les autres après MaxAttempts.
+    /// </summary>
     void CountAttempt(string file, MessageJob job, bool definitif)
     {
         job.Essais++;
         if (job.Essais >= (definitif ? 3 : MaxAttempts)) { MoveToFailed(file); return; }
+        // Same spacing as album retries: 2^Essais minutes capped at 60, so attempts 1 to 5 wait
+        // 2, 4, 8, 16, 32 min and later ones 60 min.
         job.ProchainEssai = DateTime.Now.AddMinutes(Math.Min(60, Math.Pow(2, job.Essais)));
+        // The file is rewritten through Secret.ProtectString so it stays in the same protected
+        // form that EnqueueMessage and RetryFailed expect to read back.
         File.WriteAllText(file, Secret.ProtectString(JsonSerializer.Serialize(job, Json.Options)));
     }
 

@@ -197,22 +197,9 @@ public sealed partial class Outbox : IDisposable
             SetOnline(true);
             LastError = $"SMTP : refus {(int)ex.StatusCode}";
             Log.Warn(LastError);
-            job.Essais++;
-            bool definitif = (int)ex.StatusCode >= 500;
-            // A 5xx reply counts as final and goes to the failure folder on the third counted
-            // refusal; any other code gets up to MaxAttempts. Returning true here lets the cycle
-            // move on to the next message, since the server did answer.
-            if (job.Essais >= (definitif ? 3 : MaxAttempts))
-                MoveToFailed(file);
-            else
-            {
-                // Same spacing as album retries: 2^Essais minutes capped at 60, so attempts 1 to 5
-                // wait 2, 4, 8, 16, 32 min and later ones 60 min.
-                job.ProchainEssai = DateTime.Now.AddMinutes(Math.Min(60, Math.Pow(2, job.Essais)));
-                // The file is rewritten through Secret.ProtectString so it stays in the same
-                // protected form that EnqueueMessage and RetryFailed expect to read back.
-                File.WriteAllText(file, Secret.ProtectString(JsonSerializer.Serialize(job, Json.Options)));
-            }
+            // A 5xx reply counts as final; returning true lets the cycle move on to the next
+            // message, since the server did answer.
+            CountAttempt(file, job, (int)ex.StatusCode >= 500);
             return true;
         }
         catch (Exception ex) when (ex is IOException or System.Net.Sockets.SocketException
