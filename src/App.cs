@@ -298,8 +298,8 @@ public partial class App : Application
                     // from startup.
                     bool ok = Log.ErrorCount == 0;
                     WriteAutotest(ok, ok ? "Écran d'accueil et espace opérateur ouverts sans erreur." : Log.LastError);
-                    window.QuitApplication();
                     Shutdown(ok ? 0 : 1);
+                    window.QuitApplication();
                 }
             }
             catch (Exception ex)

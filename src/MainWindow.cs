@@ -59,10 +59,10 @@ public partial class MainWindow : IRemoteHost
                     alerts.Add("Imprimante " + nom + " : " + st);
             }
         if (box.Failed > 0) alerts.Add($"{box.Failed} envoi(s) en échec");
-        // The terminal fields and test mode are read on the display thread; only that tuple
-        // crosses threads.
-        var (terminalName, isSim, terminalReady, testMode) = Dispatcher.Invoke(
-            () => (Terminal.Name, Terminal is SimulatedTerminal, Terminal.Ready, PaymentTestMode));
+        // The terminal fields, test mode and idle state are read on the display thread; only that
+        // tuple crosses threads.
+        var (terminalName, isSim, terminalReady, testMode, idle) = Dispatcher.Invoke(
+            () => (Terminal.Name, Terminal is SimulatedTerminal, Terminal.Ready, PaymentTestMode, IsIdle));
         if (Cfg.Paiement.Actif && isSim)
             alerts.Add(testMode
                 ? "Paiement en MODE TEST : bouton « Simuler » visible, séances non encaissées"
@@ -112,7 +112,7 @@ public partial class MainWindow : IRemoteHost
             ["paiement"] = new Dictionary<string, object?> { ["actif"] = Cfg.Paiement.Actif, ["prix_centimes"] = Cfg.Paiement.PrixCentimes, ["prix_ia_centimes"] = Cfg.Paiement.PrixIaCentimes, ["terminal"] = terminalName },
             ["pause"] = Cfg.Distance.PauseActive,
             ["option_ia"] = Cfg.OptionIa,
-            ["occupe"] = !IsIdle,
+            ["occupe"] = !idle,
             ["disque_libre_go"] = freeGb,
             ["demarrage"] = new DateTimeOffset(Started).ToUnixTimeSeconds(),
             ["ip_locale"] = LocalShareServer.DetectLocalAddress(),
@@ -147,10 +147,10 @@ public partial class MainWindow : IRemoteHost
             Cfg.Distance.PauseActive = settings.PauseActive;
             if (!string.IsNullOrWhiteSpace(settings.PauseMessage))
                 Cfg.Distance.PauseMessage = settings.PauseMessage;
-            App.TrySaveConfig();
 
             Cfg.Paiement.PrixIaCentimes = Math.Clamp(settings.PriceIaCents, 10, 50000);
             Cfg.OptionIa = settings.IaActive;
+            App.TrySaveConfig();
 
             // Désactiver le paiement à la volée rend les crédits caducs (le tableau
             // de bord n'envoie pas CreditCents et écraserait le crédit existant).

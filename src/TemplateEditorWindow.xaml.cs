@@ -145,6 +145,7 @@ public partial class TemplateEditorWindow : Window
         // Posée à 400 px de large, dans les proportions de l'image.
         var frame = BitmapFrame.Create(new Uri(Path.Combine(_work, name)), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
         _t.Images.Add(new TemplateImage { Fichier = name, Largeur = 400, Hauteur = 400 * frame.PixelHeight / Math.Max(1, frame.PixelWidth) });
+        ImagesGrid.CommitEdit(DataGridEditingUnit.Row, true);
         ImagesGrid.Items.Refresh();
     }
 
