@@ -12,9 +12,9 @@ public sealed class AnimationTests : IDisposable
     public void Dispose() => Directory.Delete(_dir, true);
 
     /// <summary>Les flux du MP4 vus par ffprobe, une ligne « codec|type|largeur|hauteur|images » par flux.</summary>
-    private static string Probe(string mp4)
+    private static string Probe(string mp4, string entries = "codec_type,codec_name,width,height,nb_frames")
     {
-        var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream=codec_type,codec_name,width,height,nb_frames -of compact=p=0:nk=1 \"{mp4}\"")
+        var p = Process.Start(new ProcessStartInfo("ffprobe", $"-v error -show_entries stream={entries} -of compact=p=0:nk=1 \"{mp4}\"")
             { RedirectStandardOutput = true })!;
         var text = p.StandardOutput.ReadToEnd();
         p.WaitForExit();
@@ -56,6 +56,10 @@ public sealed class AnimationTests : IDisposable
         AnimationBuilder.BuildVideo(frames, 2, pcm, new AnimationOptions(), withSound);
         AnimationBuilder.BuildVideo(frames, 2, null, new AnimationOptions(), silent);
         Assert.Contains("aac|audio", Probe(withSound));
+        // The 2 s of stereo sound last as long as the picture, within a frame.
+        var seconds = Probe(withSound, "codec_type,duration").Split('\n', StringSplitOptions.RemoveEmptyEntries)
+            .Select(l => l.Split('|')).ToDictionary(f => f[0], f => double.Parse(f[1], System.Globalization.CultureInfo.InvariantCulture));
+        Assert.InRange(seconds["audio"], seconds["video"] - 0.1, seconds["video"] + 0.1);
         Assert.Equal("h264|video|1080|720|20", Probe(silent).Trim());
         Assert.Equal(new[] { "muet.mp4", "son.mp4" }, Directory.GetFiles(_dir).Select(Path.GetFileName).Order());
         Assert.Null(MicRecorder.TryStart());

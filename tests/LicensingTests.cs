@@ -38,5 +38,10 @@ public sealed class LicensingTests : IDisposable
         Licensing.Load();
         Assert.Null(Licensing.Current);
         Assert.Equal((Licensing.State.Limited, 0, false), (Licensing.Status, Licensing.TrialDaysLeft, Licensing.Has("ia")));
+
+        // A trial start later than today: the trial is over too.
+        Json.Save(Path.Combine(Paths.Root, "licence.json"), new { EssaiDebut = DateTime.UtcNow.AddDays(3) });
+        Licensing.Load();
+        Assert.Equal((Licensing.State.Limited, 0), (Licensing.Status, Licensing.TrialDaysLeft));
     }
 }

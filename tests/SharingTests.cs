@@ -73,10 +73,14 @@ public sealed class SharingTests : IDisposable
             ("smtp", "127.0.0.1", smtp.Port, "aucune", "borne", Secret.ProtectString("secret"));
         using var share = new ShareService();
         var c = Photo();
+        // An address MimeKit refuses is put aside (it waits for its next try) and the good one queued after it still goes.
+        share.SendEmail(c, _ev, "jean.@gmail.com");
+        WaitFor(() => share.Outbox.LastError.StartsWith("Email (SMTP)"));
+        Thread.Sleep(1000);
         share.SendEmail(c, _ev, "invite@example.org");
-        Assert.Equal(1, share.Outbox.PendingMessages);
+        Assert.Equal(2, share.Outbox.PendingMessages);
 
-        WaitFor(() => smtp.Messages.Count == 1 && share.Outbox.PendingMessages == 0);
+        WaitFor(() => smtp.Messages.Count == 1 && share.Outbox.PendingMessages == 1);
         var mail = MimeKit.MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(smtp.Messages[0].Data)));
         Assert.Equal("Votre souvenir de Mariage Léa 📸", mail.Subject);
         Assert.Equal(["invite@example.org"], smtp.Messages[0].To);
@@ -88,12 +92,13 @@ public sealed class SharingTests : IDisposable
         p.SmtpMotDePasse = Secret.ProtectString("faux");
         share.SendEmail(c, _ev, "autre@example.org");
         WaitFor(() => share.Outbox.LastError.Contains("refusé"));
-        Assert.Equal(1, share.Outbox.PendingMessages);
+        Assert.Equal(2, share.Outbox.PendingMessages);
         Assert.Single(smtp.Messages);
 
         (p.ModeEmail, p.BrevoServeur, p.BrevoCle) = ("brevo", brevo.BaseUrl, Secret.ProtectString("cle-brevo"));
+        Assert.Equal("Brevo connecté ✓ Compte de test", share.Outbox.TestBrevo());
         share.Outbox.Kick();
-        WaitFor(() => brevo.Emails.Count == 1 && share.Outbox.PendingMessages == 0);
+        WaitFor(() => brevo.Emails.Count == 1 && share.Outbox.PendingMessages == 1);
         Assert.Equal("autre@example.org", (string?)brevo.Emails[0]["to"]![0]!["email"]);
         Assert.Equal(Convert.ToBase64String(_bytes), (string?)brevo.Emails[0]["attachment"]![0]!["content"]);
     }

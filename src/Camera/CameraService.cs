@@ -251,7 +251,7 @@ public sealed class CameraService : IDisposable
             _ => CameraBrand.Unknown,
         };
 
-        // Only these modes detect the brand over USB; "nikon" sets the brand directly, and "demo"
+        // Only these modes detect the brand over USB; "nikon", "canon" and "sony" set the brand directly, and "demo"
         // and "webcam" leave it Unknown.
         if (Mode is "auto" or "ptp")
         {
@@ -396,13 +396,16 @@ public sealed class CameraService : IDisposable
     }
 
     /// <summary>
-    /// Only demo, nikon and webcam survive; every other value, including canon, sony, ptp or null,
+    /// Only demo, nikon, canon, sony, ptp and webcam survive; every other value, including null,
     /// becomes "auto".
     /// </summary>
     private static string Normalize(string? mode) => (mode ?? "auto").Trim().ToLowerInvariant() switch
     {
         "demo" or "démo" => "demo",
         "nikon" => "nikon",
+        "canon" => "canon",
+        "sony" => "sony",
+        "ptp" => "ptp",
         "webcam" => "webcam",
         _ => "auto",
     };

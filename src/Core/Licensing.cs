@@ -67,7 +67,7 @@ public static class Licensing
         Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes("bootheo|" + Environment.MachineName))).ToLowerInvariant()[..32];
 
     public static int TrialDaysLeft =>
-        _state.EssaiTermine || _state.EssaiDebut is not { } start ? 0 : Math.Clamp(TrialDays - (int)(Now - start).TotalDays, 0, TrialDays);
+        _state.EssaiTermine || _state.EssaiDebut is not { } start || start > Now ? 0 : Math.Clamp(TrialDays - (int)(Now - start).TotalDays, 0, TrialDays);
 
     private static double? DaysSinceCheck =>
         Current is { } i && DateTime.TryParse(i.Emis, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal, out var e)

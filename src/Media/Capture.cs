@@ -163,11 +163,11 @@ namespace NorlaZa.Borne.Media
             if (hasAudio)
             {
                 // Byte count for 16-bit stereo: 4 bytes per sample frame. The integer sample count
-                // is computed before doubling, so the total stays a whole number of sample frames.
-                int samples = (int)(totalFrames * 48_000L / outFps) * 2;     // stéréo 16 bits
+                // is computed before the multiply, so the total stays a whole number of sample frames.
+                int samples = (int)(totalFrames * 48_000L / outFps) * 4;     // stéréo 16 bits
                 // Leading silence shifts the sound later by the latency, so it lines up with the
                 // image. Any audio past the buffer end is dropped.
-                int offset = (int)(VideoLatencySeconds * 48_000) * 2;        // retard anticipé
+                int offset = (int)(VideoLatencySeconds * 48_000) * 4;        // retard anticipé
                 pcmOut = new byte[samples];
                 if (offset < samples) Buffer.BlockCopy(pcm!, 0, pcmOut, offset, Math.Min(samples - offset, pcm!.Length));
             }
@@ -190,7 +190,7 @@ namespace NorlaZa.Borne.Media
                 {
                     // Cumulative audio target at the end of frame f. Only the difference since the
                     // last write is sent, so rounding never drifts over the whole video.
-                    int need = (int)((f + 1) * 48_000L / outFps) * 2;          // stéréo 16 bits
+                    int need = (int)((f + 1) * 48_000L / outFps) * 4;          // stéréo 16 bits
                     need = Math.Min(need, pcmOut.Length);
                     if (need > writtenBytes)
                     {

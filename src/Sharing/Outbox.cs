@@ -211,6 +211,15 @@ public sealed partial class Outbox : IDisposable
             LastError = "Serveur mail injoignable : " + ex.Message;
             return false;
         }
+        catch (MimeKit.ParseException ex)
+        {
+            // Adresse refusée par MimeKit : refus définitif, le message finit dans les échecs
+            // et la file passe au suivant.
+            LastError = "Email (SMTP) : adresse invalide : " + ex.Message;
+            Log.Warn(LastError);
+            CountAttempt(file, job, true);
+            return true;
+        }
         catch (Exception ex)
         {
             // Unclassified errors leave Online unchanged and do not count an attempt, so the same
