@@ -24,7 +24,8 @@ public sealed class TicketTests : IDisposable
                     pixels[y * w * scale + x] = 0;
         }
         var image = new BinaryBitmap(new HybridBinarizer(new RGBLuminanceSource(pixels, w * scale, h * scale, RGBLuminanceSource.BitmapFormat.Gray8)));
-        return new MultiFormatReader().decode(image).Text;
+        // A drawn code is clean and square: PURE_BARCODE reads it as such, without hunting for finder patterns.
+        return new MultiFormatReader().decode(image, new Dictionary<DecodeHintType, object> { [DecodeHintType.PURE_BARCODE] = true }).Text;
     }
 
     [Fact]
