@@ -54,10 +54,11 @@ public partial class MainWindow : Window, IRemoteHost
             print = false;
             Log.Info($"Limite de {impression.LimiteEvenement} impressions atteinte pour « {_event.Nom} ».");
         }
-        else if (remaining is { } left)
+        else if (print && remaining is { } left)
         {
-            // If remaining and CopiesMax are both at least 1, max stays at least 1, so the
-            // Clamp(…, 1, max) calls below are well formed.
+            // Past the limit check, remaining and CopiesMax are both at least 1, so max stays at
+            // least 1 and the Clamp(…, 1, max) calls below are well formed. Without printing, the
+            // credit caps nothing.
             max = Math.Min(max, left);
         }
 

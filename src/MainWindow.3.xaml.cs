@@ -72,6 +72,7 @@ public partial class MainWindow : IRemoteHost
         HotCorner.MouseLeave += (_, _) => _hotCornerTimer.Stop();
         HotCorner.PreviewTouchDown += (_, e) => { _hotCornerTimer.Start(); e.Handled = true; };
         HotCorner.PreviewTouchUp += (_, e) => { _hotCornerTimer.Stop(); e.Handled = true; };
+        HotCorner.TouchLeave += (_, _) => _hotCornerTimer.Stop();
         // The timer only fires if the press lasted the full 3 s interval; releasing or sliding out
         // of the corner stops it first. It stops itself before showing the PIN so a long hold
         // opens the PIN screen once.
@@ -242,6 +243,10 @@ public partial class MainWindow : IRemoteHost
             }
             _step.Value += key;
         }
+        // The summary names the contact value as typed, so the displayed text stored with the
+        // consent names the real recipient.
+        if (_step.Id == "_email") FormConsentSummary.Text = $"Votre création sera envoyée à {_step.Value.Trim()}.";
+        if (_step.Id == "_telephone") FormConsentSummary.Text = $"Votre création sera envoyée par SMS au {_step.Value.Trim()}.";
         RenderFields();
     }
 

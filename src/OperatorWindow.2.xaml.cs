@@ -183,7 +183,16 @@ public partial class OperatorWindow : Window
         LoadSecondaryPrinters();
         BandePrinterCombo.SelectedItem = name;
         VirtualPrinterResult.Text = $"« {name} » est prête. Dans la fenêtre qui s'ouvre, choisissez la coupe 2 pouces (ou le format « (6x4)x2 »), puis OK.";
-        await PrinterQueues.OpenPreferencesAsync(this, name);
+        try
+        {
+            await PrinterQueues.OpenPreferencesAsync(this, name);
+        }
+        catch (Exception exception)
+        {
+            Log.Error("Options d'impression impossibles à ouvrir", exception);
+            VirtualPrinterResult.Text = $"« {name} » est prête, mais ses options d'impression n'ont pas pu s'ouvrir : {exception.Message}";
+            return;
+        }
         // Rebuilt after the preferences window closes so the strip paper list reflects the format
         // just chosen in the driver.
         LoadSecondaryPapers("Bande", null);

@@ -504,6 +504,7 @@ public partial class OperatorWindow : Window
     {
         var result = new List<QuestionConfig>();
         var taken = new HashSet<string>();
+        var stored = _questionRows.Select(r => r.Id).Where(id => id.Length > 0).ToHashSet();
         foreach (var row in _questionRows)
         {
             var libelle = row.Label.Text.Trim();
@@ -530,9 +531,9 @@ public partial class OperatorWindow : Window
             var unique = id;
             var suffix = 2;
             // Duplicates get a suffix from 2 in list order: two "email" questions become "email"
-            // and "email_2". Unlike cases, ids later in the list are not reserved, so an earlier
-            // new question can take one first.
-            while (!taken.Add(unique))
+            // and "email_2". A new question also skips every stored id, even one later in the
+            // list, so an existing question keeps its id and its answers.
+            while ((row.Id.Length == 0 && stored.Contains(unique)) || !taken.Add(unique))
             {
                 unique = $"{id}_{suffix}";
                 suffix++;

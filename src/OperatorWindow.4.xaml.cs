@@ -230,7 +230,8 @@ public partial class OperatorWindow
             Title = "Exporter les données collectées",
             FileName = $"{SessionStore.Slug(_event.Nom)}_donnees_{DateTime.Now:yyyy-MM-dd}.csv",
             Filter = "Fichier CSV (Excel)|*.csv",
-            InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.MyComputer)
+            // « Ce PC », by its shell name: GetFolderPath has no path for MyComputer.
+            InitialDirectory = "::{20D04FE0-3AEA-1069-A2D8-08002B30309D}"
         };
         // The window is taken out of topmost while the dialog is open, otherwise the dialog could
         // open behind it. finally restores topmost even on cancel or error.

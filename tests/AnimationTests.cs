@@ -40,10 +40,11 @@ public sealed class AnimationTests : IDisposable
     {
         string gif = Path.Combine(_dir, "b.gif"), mp4 = Path.Combine(_dir, "b.mp4");
         var preview = AnimationBuilder.BuildBoomerang(Timed(10, 10), new AnimationOptions(), gif, mp4);
-        // 16 pas d'aller sur 0,9 s puis 14 de retour, sans les extrémités.
-        Assert.Equal((30, 540, 360, 40), (preview.Frames.Count, preview.Width, preview.Height, preview.DelayMs));
+        // Au ralenti : 34 pas d'aller sur 0,9 s (1,36 s à 25 img/s) puis 32 de retour, sans les extrémités ;
+        // le GIF en garde une sur deux.
+        Assert.Equal((33, 540, 360, 80), (preview.Frames.Count, preview.Width, preview.Height, preview.DelayMs));
         Assert.True(File.Exists(gif));
-        Assert.Equal("h264|video|1080|720|150", Probe(mp4).Trim());  // cinq allers-retours de 30
+        Assert.Equal("h264|video|1080|720|198", Probe(mp4).Trim());  // trois allers-retours de 66
     }
 
     [Fact]

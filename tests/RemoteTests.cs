@@ -110,6 +110,12 @@ public sealed class RemoteTests : IDisposable
         Until(() => agent.Online);
         var offset = JsonNode.Parse(File.ReadAllText(Path.Combine(Paths.Root, "distance.json")))!["DecalageMs"]!.GetValue<long>();
         Assert.InRange(offset, -5000, 5000);
+
+        // A clock an hour ahead: the retry after the correction is signed with the corrected time.
+        agent.Dispose();
+        File.WriteAllText(Path.Combine(Paths.Root, "distance.json"), "{\"DecalageMs\": 3600000}");
+        using var ahead = new RemoteAgent(new HostForTests());
+        Until(() => ahead.Online);
     }
 
     [Fact]

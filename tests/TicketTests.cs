@@ -41,6 +41,13 @@ public sealed class TicketTests : IDisposable
         Assert.Equal(TicketCheck.Valide, Tickets.Redeem(codes[0].ToLowerInvariant(), out var ticket));
         Assert.Equal(codes[0], ticket!.Code);
         Assert.Equal(TicketCheck.DejaUtilise, Tickets.Redeem(codes[0], out _));
+
+        // A tickets.json with one malformed entry makes a new batch fail, and the printed tickets stay.
+        var file = Path.Combine(Paths.Root, "tickets.json");
+        File.WriteAllText(file, File.ReadAllText(file).TrimEnd().TrimEnd(']') + ",{\"Code\":5}]");
+        var kept = File.ReadAllText(file);
+        Assert.ThrowsAny<Exception>(() => Tickets.Generate(1, "photo", "Gala"));
+        Assert.Equal(kept, File.ReadAllText(file));
     }
 
     [Fact]

@@ -136,7 +136,8 @@ public sealed class CameraService : IDisposable
         {
             if (device == null) return;
             try { ApplySavedSettings(device); }
-            catch (Exception ex) { Log.Warn("Réglages de l'appareil non réappliqués : " + ex.Message); }
+            // A disconnection goes up to the loop, which drops the device.
+            catch (Exception ex) when (ex is not CameraDisconnectedException) { Log.Warn("Réglages de l'appareil non réappliqués : " + ex.Message); }
         });
         _wake.Set();
     }

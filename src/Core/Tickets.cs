@@ -346,7 +346,9 @@ public static class Tickets
         var created = new List<Ticket>();
         lock (Gate)
         {
-            var all = Load();
+            // Read without Load's fallback: an unreadable file fails the batch instead of being
+            // overwritten with the new tickets alone.
+            var all = Json.Load<List<Ticket>>(FilePath);
             var existing = all.Select(t => t.Code).ToHashSet();
             while (created.Count < count)
             {

@@ -72,10 +72,10 @@ namespace NorlaZa.Borne.Media
             var last = frames[^1].Seconds;
             for (int i = 0; ; i++)
             {
-                // Samples the recording every 1.5/Fps seconds but plays one sample per output
+                // Samples the recording every 1/(1.5·Fps) seconds and plays one sample per output
                 // frame, so playback runs at two-thirds speed. At 25 fps a sample is taken every
-                // 0.06 s.
-                double target = frames[0].Seconds + i * 1.5 / Fps;
+                // 0.027 s.
+                double target = frames[0].Seconds + i / (1.5 * Fps);
                 if (target > last) break;
                 while (src + 1 < frames.Count && frames[src + 1].Seconds <= target) src++;
                 forward.Add(src);

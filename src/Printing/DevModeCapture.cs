@@ -62,9 +62,9 @@ public static class DevModeCapture
                 // DEVMODEW : taille de la structure à l'offset 68, taille de la zone privée à 70
                 var ds = (ushort)Marshal.ReadInt16(j.pDevMode, 68);
                 var priv = (ushort)Marshal.ReadInt16(j.pDevMode, 70);
-                // A size under 100 would end before the form name read at byte 102, so such a job
-                // is skipped.
-                if (ds < 100) continue;
+                // A size under 166 would end before the form name read at bytes 102 to 165, so such
+                // a job is skipped.
+                if (ds < 166) continue;
                 // The copy holds the public part plus the driver's private part; both are needed
                 // for the driver to get back exactly the same settings.
                 var bytes = new byte[ds + priv];

@@ -361,7 +361,8 @@ public sealed class RemoteAgent : IDisposable
                 using var net = response.Content.ReadAsStream(cts.Token);
                 using var file = File.Create(temp);
                 var buf = new byte[81920]; long total = 0; int n;
-                while ((n = net.Read(buf, 0, buf.Length)) > 0)
+                // The 10-minute token also bounds each body read, so a stalled download ends.
+                while ((n = net.ReadAsync(buf, cts.Token).AsTask().GetAwaiter().GetResult()) > 0)
                 {
                     total += n;
                     if (total > maxRead) throw new InvalidDataException("Pack plus gros qu'annoncé, téléchargement refusé.");
@@ -534,6 +535,8 @@ public sealed class RemoteAgent : IDisposable
         if (Math.Abs(delta) > TimeSpan.FromDays(400).TotalMilliseconds) return false;  // heure du tableau de bord absurde
         if (Math.Abs(delta - _state.DecalageMs) < 2000) return false;                  // déjà recalée
         _state.DecalageMs = delta;
+        // Timestamps already taken past the corrected clock would sign the retry too far ahead.
+        lock (_gate) { _state.DernierEnvoi = Math.Min(_state.DernierEnvoi, Now()); _state.DernierEnvoiTicket = Math.Min(_state.DernierEnvoiTicket, Now()); }
         SaveState();
         Log.Warn($"Horloge du PC décalée de {delta / 1000} s par rapport au tableau de bord : correction appliquée.");
         return true;

@@ -188,8 +188,10 @@ public sealed partial class ComptoirFeed : IDisposable
         while (!ct.IsCancellationRequested)
         {
             TcpClient client;
-            // Any accept failure, including Stop or cancellation, ends the loop for good.
+            // A socket error on one connection skips it; any other failure, including Stop or
+            // cancellation, ends the loop for good.
             try { client = await listener.AcceptTcpClientAsync(ct); }
+            catch (SocketException) when (!ct.IsCancellationRequested) { continue; }
             catch { break; }
             // Anti-empilement : au-delà de huit connexions en cours on ferme tout de suite.
             if (!_slots.Wait(0)) { client.Dispose(); continue; }

@@ -197,15 +197,17 @@ public static class ConsentRegister
         {
             try
             {
-                var liste = ReadFile(file);
-                // A line with its own Expire date uses only that date; the default retention
-                // applies only when Expire is absent.
-                var gardees = liste.Where(e => e.Expire is { } expire ? expire > now : e.Date >= fallback).ToList();
-                // If nothing has expired the file is not rewritten, so an unchanged file is left
-                // as it is.
-                if (gardees.Count == liste.Count) continue;
+                // The file is read and rewritten under Gate, so an Add cannot slip in between and
+                // be overwritten.
                 lock (Gate)
                 {
+                    var liste = ReadFile(file);
+                    // A line with its own Expire date uses only that date; the default retention
+                    // applies only when Expire is absent.
+                    var gardees = liste.Where(e => e.Expire is { } expire ? expire > now : e.Date >= fallback).ToList();
+                    // If nothing has expired the file is not rewritten, so an unchanged file is left
+                    // as it is.
+                    if (gardees.Count == liste.Count) continue;
                     if (gardees.Count == 0) File.Delete(file);
                     else
                     {
@@ -214,12 +216,10 @@ public static class ConsentRegister
                         // Lines that could not be read were left out by ReadFile, so a rewrite
                         // also removes them.
                         File.WriteAllLines(file + ".tmp", lignes, Encoding.UTF8);
-                        // The replace is done under Gate so an Add in between cannot be lost, but
-                        // an Add made after ReadFile and before this lock is overwritten.
                         File.Move(file + ".tmp", file, true);
                     }
+                    Log.Info($"RGPD : {liste.Count - gardees.Count} ligne(s) expirée(s) effacée(s) ({Path.GetFileName(file)}).");
                 }
-                Log.Info($"RGPD : {liste.Count - gardees.Count} ligne(s) expirée(s) effacée(s) ({Path.GetFileName(file)}).");
             }
             catch (Exception ex) { Log.Error("Purge RGPD impossible pour " + file, ex); }
         }

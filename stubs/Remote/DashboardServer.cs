@@ -152,7 +152,8 @@ public sealed class DashboardServer : LoopbackHttpStub
             // Chaque canal (principal, tickets) a ses horodatages strictement croissants.
             var channel = id + (ticketChannel ? "/tickets" : "");
             replay = ts <= _lastTs.GetValueOrDefault(channel);
-            if (!replay) _lastTs[channel] = ts;
+            // A timestamp refused for the clock is not used up.
+            if (!replay && Math.Abs(now - ts) <= 5 * 60 * 1000) _lastTs[channel] = ts;
         }
         if (Math.Abs(now - ts) > 5 * 60 * 1000) { reply["horloge"] = true; reply["heure"] = now; reply["erreur"] = "Horloge de la borne décalée."; }
         else if (replay) reply["erreur"] = "Horodatage déjà utilisé.";

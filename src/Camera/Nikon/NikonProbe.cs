@@ -258,21 +258,26 @@ internal static class NikonProbe
 
                 // Polling stops at 20 tries. An OK reply of 1000 bytes or less is treated as not
                 // yet a real frame, and polling continues.
-                for (int i = 0; i < 20; i++)
+                try
                 {
-                    System.Threading.Thread.Sleep(150);
-                    var got = device.ExecuteRead(0x9203);
-                    Step($"8. image live view {i + 1} : "
-                         + Ptp.Describe(got.Code)
-                         + $", {got.Data.Length} octets");
-                    if (got.IsOk && got.Data.Length > 1000) break;
+                    for (int i = 0; i < 20; i++)
+                    {
+                        System.Threading.Thread.Sleep(150);
+                        var got = device.ExecuteRead(0x9203);
+                        Step($"8. image live view {i + 1} : "
+                             + Ptp.Describe(got.Code)
+                             + $", {got.Data.Length} octets");
+                        if (got.IsOk && got.Data.Length > 1000) break;
+                    }
                 }
-
-                Step("9. arrêt du live view…");
-                // Live view is always stopped once it has been started, even when no frame
-                // arrived, so the camera is not left in live view.
-                var stopped = device.Execute(0x9202);
-                Step("9. réponse " + Ptp.Describe(stopped.Code));
+                finally
+                {
+                    Step("9. arrêt du live view…");
+                    // Live view is always stopped once it has been started, even when no frame
+                    // arrived or a poll failed, so the camera is not left in live view.
+                    var stopped = device.Execute(0x9202);
+                    Step("9. réponse " + Ptp.Describe(stopped.Code));
+                }
             }
             Step("10. fermeture… OK, tout fonctionne");
             return 0;
