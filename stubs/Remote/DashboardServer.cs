@@ -146,6 +146,7 @@ public sealed class DashboardServer : LoopbackHttpStub
         }
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         var reply = new JsonObject { ["ok"] = false, ["requete"] = ts };
+        bool clockOff = Math.Abs(now - ts) > 5 * 60 * 1000;
         bool replay;
         lock (_gate)
         {
@@ -153,9 +154,9 @@ public sealed class DashboardServer : LoopbackHttpStub
             var channel = id + (ticketChannel ? "/tickets" : "");
             replay = ts <= _lastTs.GetValueOrDefault(channel);
             // A timestamp refused for the clock is not used up.
-            if (!replay && Math.Abs(now - ts) <= 5 * 60 * 1000) _lastTs[channel] = ts;
+            if (!replay && !clockOff) _lastTs[channel] = ts;
         }
-        if (Math.Abs(now - ts) > 5 * 60 * 1000) { reply["horloge"] = true; reply["heure"] = now; reply["erreur"] = "Horloge de la borne décalée."; }
+        if (clockOff) { reply["horloge"] = true; reply["heure"] = now; reply["erreur"] = "Horloge de la borne décalée."; }
         else if (replay) reply["erreur"] = "Horodatage déjà utilisé.";
         else
         {
