@@ -16,7 +16,7 @@ using NorlaZa.Borne.Sharing;
 
 namespace NorlaZa.Borne
 {
-    public partial class MainWindow : Window, IRemoteHost
+    public partial class MainWindow
     {
         /// <summary>
         /// Prices are shown against the guest's current credit. When a ticket is required and

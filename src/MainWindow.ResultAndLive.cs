@@ -19,7 +19,7 @@ using NorlaZa.Borne.Sharing;
 
 namespace NorlaZa.Borne;
 
-public partial class MainWindow : Window, IRemoteHost
+public partial class MainWindow
 {
     // --- Résultat & impression ---
 

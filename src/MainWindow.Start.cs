@@ -20,7 +20,7 @@ using NorlaZa.Borne.UI;
 
 namespace NorlaZa.Borne;
 
-public partial class MainWindow : IRemoteHost
+public partial class MainWindow
 {
     private readonly CameraService _camera = App.Camera;
     private EventConfig _event = new();

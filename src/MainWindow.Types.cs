@@ -40,7 +40,7 @@ using Visibility = System.Windows.Visibility;
 
 namespace NorlaZa.Borne;
 
-public partial class MainWindow : Window, IRemoteHost
+public partial class MainWindow
 {
     private sealed record AnimatedPreview(IReadOnlyList<BitmapSource> Frames, int DelayMs);
 

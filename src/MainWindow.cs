@@ -32,7 +32,7 @@ using TextBox = System.Windows.Controls.TextBox;
 namespace NorlaZa.Borne;
 
 /// <summary>Tableau de bord : état et commandes du poste (page web locale, distante ou en local).</summary>
-public partial class MainWindow : IRemoteHost
+public partial class MainWindow
 {
     /// <summary>Indicateurs en direct pour le bureau et la page web du tableau de bord.</summary>
     public Dictionary<string, object?> CollectStatus()

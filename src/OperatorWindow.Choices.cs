@@ -7,7 +7,7 @@ using Microsoft.Win32;
 
 namespace NorlaZa.Borne;
 
-public partial class OperatorWindow : Window
+public partial class OperatorWindow
 {
     /// <summary>
     /// The second value of each pair is the stored type key; the first is only the displayed label.

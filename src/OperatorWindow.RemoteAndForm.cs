@@ -9,7 +9,7 @@ using Microsoft.Win32;
 
 namespace NorlaZa.Borne;
 
-public partial class OperatorWindow : Window
+public partial class OperatorWindow
 {
     /// <summary>
     /// Links the kiosk to the dashboard with a one-time code; on success the returned key is stored

@@ -9,8 +9,7 @@ using NorlaZa.Borne.Core;
 
 namespace NorlaZa.Borne;
 
-/// <summary>Fenêtre opérateur : toute la configuration de la borne dans une fenêtre.</summary>
-public partial class OperatorWindow : Window
+public partial class OperatorWindow
 {
     /// <summary>Enregistre tous les réglages. Retourne false si un contrôle bloque (renvoie à la bonne page), sans fermer.</summary>
     private bool SaveAll(bool confirm = true, bool showMessages = true)

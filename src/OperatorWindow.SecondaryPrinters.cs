@@ -12,7 +12,7 @@ using CheckBox = System.Windows.Controls.CheckBox;
 
 namespace NorlaZa.Borne;
 
-public partial class OperatorWindow : Window
+public partial class OperatorWindow
 {
     private void LoadSecondaryPrinters()
     {

@@ -14,7 +14,6 @@ using NorlaZa.Borne.Sharing;
 
 namespace NorlaZa.Borne;
 
-///<summary>Fenêtre principale de l'espace opérateur.</summary>
 public partial class OperatorWindow
 {
     // ===== Partage : lecture des champs =====

@@ -12,8 +12,7 @@ using NorlaZa.Borne.Core;
 
 namespace NorlaZa.Borne;
 
-/// <summary>Espace opérateur : protégé par code PIN. Tout ce qui configure la borne.</summary>
-public partial class OperatorWindow : Window
+public partial class OperatorWindow
 {
     /// <summary>Réglages de l'appareil photo et leur liste de choix, par identifiant.</summary>
     private readonly Dictionary<ushort, (CameraSetting Setting, ComboBox Box)> _settingBoxes = new();

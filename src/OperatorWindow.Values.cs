@@ -25,8 +25,7 @@ using UserControl = System.Windows.Controls.UserControl;
 
 namespace NorlaZa.Borne;
 
-/// <summary>Panneau caché d'administration (code PIN), réglé intégralement depuis l'écran.</summary>
-public partial class OperatorWindow : System.Windows.Window
+public partial class OperatorWindow
 {
     private void LoadValues()
     {
