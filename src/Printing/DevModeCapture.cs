@@ -60,14 +60,14 @@ public static class DevModeCapture
                     || doc.Contains("La Boîte à Sourires", StringComparison.Ordinal)
                     || j.pDevMode == IntPtr.Zero) continue;
                 // DEVMODEW : taille de la structure à l'offset 68, taille de la zone privée à 70
-                var ds = (ushort)Marshal.ReadInt16(j.pDevMode, 68);
-                var priv = (ushort)Marshal.ReadInt16(j.pDevMode, 70);
+                var dmSize = (ushort)Marshal.ReadInt16(j.pDevMode, 68);
+                var dmDriverExtra = (ushort)Marshal.ReadInt16(j.pDevMode, 70);
                 // A size under 166 would end before the form name read at bytes 102 to 165, so such
                 // a job is skipped.
-                if (ds < 166) continue;
+                if (dmSize < 166) continue;
                 // The copy holds the public part plus the driver's private part; both are needed
                 // for the driver to get back exactly the same settings.
-                var bytes = new byte[ds + priv];
+                var bytes = new byte[dmSize + dmDriverExtra];
                 Marshal.Copy(j.pDevMode, bytes, 0, bytes.Length);
                 // The form name field holds 32 UTF-16 characters, which is 64 bytes; text after
                 // the first NUL is cut off.
@@ -77,7 +77,7 @@ public static class DevModeCapture
                 // Sizes are stored in tenths of a millimetre and 254 tenths make one inch, so a
                 // width of 1524 gives 6 inches.
                 return new Captured(bytes,
-                    Marshal.PtrToStringUni(j.pDocument) ?? "",
+                    doc,
                     Marshal.PtrToStringUni(j.pDatatype) ?? "",
                     name,
                     BitConverter.ToInt16(bytes, 82) / 254.0, // dmPaperWidth, dixièmes de mm

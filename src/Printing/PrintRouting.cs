@@ -111,7 +111,7 @@ public static class PrintRouting
         // Zero or negative copies print nothing, and the print file is not even prepared.
         if (copies < 1)
             return;
-        var file = NorlaZa.Borne.Imaging.Compositor.PreparePrintFile(compositePath, route.Type == "bandelette");
+        var file = Compositor.PreparePrintFile(compositePath, route.Type == "bandelette");
         if (route.HotFolder is { } folder)
         {
             if (!Directory.Exists(folder))

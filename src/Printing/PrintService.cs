@@ -143,7 +143,7 @@ public static class PrintService
             // Only 6x20 is detected; any other custom name falls back to 6x14, at 600 × 1400
             // hundredths of an inch.
             var height = name.Contains("6x20") ? 2000 : 1400; // hundredths of an inch, paper long side
-            return new PaperSize(name.Contains("6x20") ? "6x20" : "6x14", 600, height) { RawKind = (int)System.Drawing.Printing.PaperKind.Custom }; // width 600 (6 in)
+            return new PaperSize(name.Contains("6x20") ? "6x20" : "6x14", 600, height) { RawKind = (int)PaperKind.Custom }; // width 600 (6 in)
         }
         var sizes = settings.PaperSizes.Cast<PaperSize>().ToList();
         return sizes.FirstOrDefault(p => string.Equals(p.PaperName, name, StringComparison.OrdinalIgnoreCase)) // exact: "10x15" must not take "10x15.5cm (W)"

@@ -86,9 +86,9 @@ public static class PrinterQueues
             return "pilote ou port de « " + source + " » introuvable";
         if (List().Any(x => string.Equals(x.Name, newName, StringComparison.OrdinalIgnoreCase)))
             return null; // déjà en place
-        // Each value is wrapped in single quotes by qz, so spaces, % and $ in names reach
+        // Each value is wrapped in single quotes by QuotePowerShell, so spaces, % and $ in names reach
         // PowerShell as literal text.
-        string command = $"Add-Printer -Name {qz(newName)} -DriverName {qz(q.Driver)} -PortName {qz(q.Port)}";
+        string command = $"Add-Printer -Name {QuotePowerShell(newName)} -DriverName {QuotePowerShell(q.Driver)} -PortName {QuotePowerShell(q.Port)}";
         string? error = null;
         await WithoutTopmost(owner, async () =>
         {
@@ -135,7 +135,7 @@ public static class PrinterQueues
     }
 
     /// <summary>Guillemets simples PowerShell, avec chaque quote interne (droite ou typographique) doublée.</summary>
-    internal static string qz(string s) => "'" + s.Replace("'", "''")
+    internal static string QuotePowerShell(string s) => "'" + s.Replace("'", "''")
         .Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019")
         .Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B") + "'";
 

@@ -178,17 +178,17 @@ public sealed class RemoteAgent : IDisposable
             // leaves the kiosk's current settings alone.
             if (version > _state.VersionReglages)
             {
-                var adjusted = new RemoteSettings(
+                var received = new RemoteSettings(
                     s["paiement"]?["actif"]?.GetValue<bool>() ?? false,
                     s["paiement"]?["prix_centimes"]?.GetValue<int>() ?? 500,
                     s["paiement"]?["prix_ia_centimes"]?.GetValue<int>() ?? App.Config.Paiement.PrixIaCentimes,
                     s["ia"]?["active"]?.GetValue<bool>() ?? App.Config.OptionIa,
                     s["pause"]?["active"]?.GetValue<bool>() ?? false,
                     s["pause"]?["message"]?.GetValue<string>() ?? "");
-                _host.ApplySettings(adjusted);
+                _host.ApplySettings(received);
                 _state.VersionReglages = version;
                 SaveState();
-                Log.Info($"Réglages reçus du tableau de bord : paiement {(adjusted.PaymentActive ? $"{adjusted.PriceCents / 100.0:0.00} € (IA {adjusted.PriceIaCents / 100.0:0.00} €)" : "désactivé")}, option IA {(adjusted.IaActive ? "oui" : "non")}, pause {(adjusted.PauseActive ? "oui" : "non")}.");
+                Log.Info($"Réglages reçus du tableau de bord : paiement {(received.PaymentActive ? $"{received.PriceCents / 100.0:0.00} € (IA {received.PriceIaCents / 100.0:0.00} €)" : "désactivé")}, option IA {(received.IaActive ? "oui" : "non")}, pause {(received.PauseActive ? "oui" : "non")}.");
             }
         }
 
@@ -430,7 +430,7 @@ public sealed class RemoteAgent : IDisposable
         var ts = response.Headers.TryGetValues("X-Horodatage", out var tv) ? tv.FirstOrDefault() ?? "" : "";
         var sig = response.Headers.TryGetValues("X-Signature", out var sv) ? sv.FirstOrDefault() ?? "" : "";
         // NumberStyles.None rejects signs, spaces and decimals in the timestamp header.
-        if (ts.Length == 0 || sig.Length != 64 || !long.TryParse(ts, NumberStyles.None, CultureInfo.InvariantCulture, out var serverTs)) return null;
+        if (ts.Length == 0 || sig.Length != 64 || !long.TryParse(ts, NumberStyles.None, CultureInfo.InvariantCulture, out _)) return null;
         var expected = Hmac(cfg, ts + "\n" + text);
         // Hmac always yields lowercase hex, so the received signature is lowercased before the
         // fixed-time compare.
@@ -553,11 +553,11 @@ public sealed class RemoteAgent : IDisposable
             if (lieu <= 0)
             {
                 // Plus de lieu attribué côté tableau de bord : on oublie l'état distant connu.
-                if (Tickets.RemoteState().Item1 != 0) Tickets.ForgetRemote();
+                if (Tickets.RemoteState().Lieu != 0) Tickets.ForgetRemote();
                 return;
             }
-            if (obj["signales"] is JsonArray sig)
-                Tickets.ClearReports(sig.Select(d => d?.GetValue<string>() ?? "").Where(c => c.Length > 0));
+            if (obj["signales"] is JsonArray reported)
+                Tickets.ClearReports(reported.Select(d => d?.GetValue<string>() ?? "").Where(c => c.Length > 0));
             var entries = new List<(string Digest, Tickets.RemoteTicket Ticket)>();
             if (obj["liste"] is JsonArray arr)
                 foreach (var item in arr.OfType<JsonObject>())

@@ -28,7 +28,7 @@ public static class AiService
     /// Infinite client timeout; each call bounds its own duration with a cancellation token
     /// instead.
     /// </summary>
-    private static readonly HttpClient Http = new() { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
+    private static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 
     /// <summary>Modèles exposés dans les réglages (id de l'endpoint fal.ai).</summary>
     public static readonly IReadOnlyList<AiModel> Models =

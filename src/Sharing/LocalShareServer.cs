@@ -275,12 +275,12 @@ public sealed partial class LocalShareServer : IDisposable
         // Any extension other than .gif or .mp4 is served as JPEG.
         string type = ext switch { ".gif" => "image/gif", ".mp4" => "video/mp4", _ => "image/jpeg" };
         long length = end - start + 1;
-        var head0 = new StringBuilder();
-        head0.Append(partial ? "HTTP/1.1 206 Partial Content\r\n" : "HTTP/1.1 200 OK\r\n");
-        head0.Append($"Content-Type: {type}\r\nContent-Length: {length}\r\nAccept-Ranges: bytes\r\n");
-        if (partial) head0.Append($"Content-Range: bytes {start}-{end}/{size}\r\n");
-        head0.Append("Cache-Control: private, max-age=3600\r\nConnection: close\r\n\r\n");
-        await stream.WriteAsync(Encoding.ASCII.GetBytes(head0.ToString()), ct);
+        var headers = new StringBuilder();
+        headers.Append(partial ? "HTTP/1.1 206 Partial Content\r\n" : "HTTP/1.1 200 OK\r\n");
+        headers.Append($"Content-Type: {type}\r\nContent-Length: {length}\r\nAccept-Ranges: bytes\r\n");
+        if (partial) headers.Append($"Content-Range: bytes {start}-{end}/{size}\r\n");
+        headers.Append("Cache-Control: private, max-age=3600\r\nConnection: close\r\n\r\n");
+        await stream.WriteAsync(Encoding.ASCII.GetBytes(headers.ToString()), ct);
         // HEAD stops here, after sending the same headers a GET would.
         if (head) return;
         await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read);

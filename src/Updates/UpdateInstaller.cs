@@ -85,7 +85,6 @@ public static class UpdateInstaller
         var marker = Updater.OkMarker(version);
         TryDelete(marker);
         Process? process;
-        string raison;
         try
         {
             process = StartBorne(cible, version);
@@ -95,7 +94,7 @@ public static class UpdateInstaller
             Log.Error("Démarrage de la nouvelle version impossible", ex);
             process = null;
         }
-        raison = "n'a pas pu être lancée";
+        var raison = "n'a pas pu être lancée";
 
         if (process != null)
         {

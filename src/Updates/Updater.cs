@@ -384,10 +384,9 @@ public static class Updater
             Progress = 0; LastError = ""; Changed?.Invoke();
             // Without an announced gzip size, MaxExeBytes is the only cap on the download.
             var maxPackage = offer.TailleGz > 0 ? offer.TailleGz : MaxExeBytes;
-            long total = maxPackage;
             var existing = File.Exists(pack) ? new FileInfo(pack).Length : 0;
             // A leftover package larger than allowed cannot be a valid prefix, so it is discarded.
-            if (existing > total) { TryDelete(pack); existing = 0; }
+            if (existing > maxPackage) { TryDelete(pack); existing = 0; }
             // A package already at its announced size skips the network and goes straight to
             // unpacking and checking.
             if (offer.TailleGz <= 0 || existing < offer.TailleGz)
@@ -425,7 +424,7 @@ public static class Updater
                     {
                         existing += read;
                         // Checked before writing, so the file never grows past the limit.
-                        if (existing > total) throw new InvalidDataException("Fichier plus gros qu'annoncé, téléchargement refusé.");
+                        if (existing > maxPackage) throw new InvalidDataException("Fichier plus gros qu'annoncé, téléchargement refusé.");
                         await file.WriteAsync(buffer.AsMemory(0, read), cts.Token);
                         if (offer.TailleGz > 0)
                             Progress = (int)Math.Min(99, existing * 100 / offer.TailleGz);
