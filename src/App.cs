@@ -52,23 +52,23 @@ public partial class App : Application
         // Sonde de l'appareil photo
         if (Array.IndexOf(e.Args, "--sonde-nikon") >= 0)
         {
-            int probe = 3;
-            // probe keeps 3 if Paths.Init or the probe throws, so the exit code still reports a
+            int exitCode = 3;
+            // exitCode keeps 3 if Paths.Init or the probe throws, so the exit code still reports a
             // failure.
-            try { Paths.Init(); Log.FilePrefix = "sonde-"; probe = NikonProbe.RunProbe(); }
+            try { Paths.Init(); Log.FilePrefix = "sonde-"; exitCode = NikonProbe.RunProbe(); }
             catch (Exception ex) { Log.Error("SONDE erreur", ex); }
-            Shutdown(probe);
+            Shutdown(exitCode);
             return;
         }
 
         // Point d'entrée de l'installeur de mises à jour
         if (Array.IndexOf(e.Args, "--installer-maj") >= 0)
         {
-            int proc = 1;
-            // proc stays 1 when the installer throws, giving a non-zero exit code.
-            try { Paths.Init(); Log.FilePrefix = "maj-"; proc = UpdateInstaller.Run(e.Args); }
+            int exitCode = 1;
+            // exitCode stays 1 when the installer throws, giving a non-zero exit code.
+            try { Paths.Init(); Log.FilePrefix = "maj-"; exitCode = UpdateInstaller.Run(e.Args); }
             catch (Exception ex) { Log.Error("Installation de la mise à jour", ex); }
-            Shutdown(proc);
+            Shutdown(exitCode);
             return;
         }
 

@@ -67,11 +67,11 @@ public sealed class TemplateConfig
     /// </summary>
     public static TemplateConfig? Load(string folder)
     {
-        var json = Path.Combine(folder, "modele.json");
-        if (!File.Exists(json)) return null;
+        var file = Path.Combine(folder, "modele.json");
+        if (!File.Exists(file)) return null;
         try
         {
-            var t = Json.Load<TemplateConfig>(json);
+            var t = Json.Load<TemplateConfig>(file);
             // Dossier is ignored by JSON, so it is set after loading; FilePath and Identifiant
             // depend on it.
             t.Dossier = folder;
@@ -85,7 +85,7 @@ public sealed class TemplateConfig
         }
         catch (Exception ex)
         {
-            Log.Error("Modèle illisible : " + json, ex);
+            Log.Error("Modèle illisible : " + file, ex);
             return null;
         }
     }

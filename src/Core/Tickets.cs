@@ -116,7 +116,7 @@ public static class Tickets
     /// (32 caractères hex) → état du tableau de bord.
     /// Un ticket déjà « utilisé » ici n'est jamais re-validé par une mise à jour.
     /// </summary>
-    public static void ApplyRemote(int lieu, bool reset, long version, string salt, IEnumerable<(string Code, RemoteTicket T)> changes)
+    public static void ApplyRemote(int lieu, bool reset, long version, string salt, IEnumerable<(string Digest, RemoteTicket Ticket)> changes)
     {
         lock (Gate)
         {
@@ -136,17 +136,17 @@ public static class Tickets
                 foreach (var kv in usedSinceSync) c.Tickets[kv.Key] = kv.Value;
             }
             int applied = 0;
-            foreach ((string code, RemoteTicket t) in changes)
+            foreach ((string digest, RemoteTicket t) in changes)
             {
                 // Keys must be 32 hex characters, the length Fingerprint produces (16 bytes);
                 // other keys are skipped without counting.
-                if (code.Length != 32) continue;  // empreinte hex attendue
+                if (digest.Length != 32) continue;  // empreinte hex attendue
                 // A ticket marked used on this kiosk stays used when the dashboard still reports
                 // it valid, because the local use may not have been reported yet. Any other
                 // status, "annule" included, overwrites it.
-                if (c.Tickets.TryGetValue(code, out RemoteTicket? existing) && existing.Statut == "utilise" && t.Statut == "valide")
+                if (c.Tickets.TryGetValue(digest, out RemoteTicket? existing) && existing.Statut == "utilise" && t.Statut == "valide")
                     continue;  // usage local : jamais re-validé
-                c.Tickets[code] = t;
+                c.Tickets[digest] = t;
                 applied++;
             }
             // Élagage : fin de validité + 48 h.
@@ -265,8 +265,8 @@ public static class Tickets
                     // second time. Without a salt no fingerprint can be computed, so the cache is
                     // left as is.
                     if (Remote.Sel.Length > 0 && r.Resultat is "ok" or "deja_utilise"
-                        && Remote.Tickets.TryGetValue(Fingerprint(c, Remote.Sel), out RemoteTicket? mirr))
-                    { mirr.Statut = "utilise"; SaveRemote(); }
+                        && Remote.Tickets.TryGetValue(Fingerprint(c, Remote.Sel), out RemoteTicket? cached))
+                    { cached.Statut = "utilise"; SaveRemote(); }
                 }
                 return r.Resultat switch
                 {
@@ -291,8 +291,7 @@ public static class Tickets
             foreach (string c in ids)
             {
                 if (!Remote.Tickets.TryGetValue(Fingerprint(c, Remote.Sel), out RemoteTicket? t)) continue;
-                string type = t.Type == "ia" ? "ia" : "photo";
-                ticket = new Ticket { Code = c, Type = type };
+                ticket = new Ticket { Code = c, Type = t.Type == "ia" ? "ia" : "photo" };
                 if (t.Statut == "utilise") return TicketCheck.DejaUtilise;
                 if (t.Statut == "annule") return TicketCheck.Annule;
                 // Du and Au are Unix seconds on the same scale as Clock, and both bounds are

@@ -119,9 +119,9 @@ namespace NorlaZa.Borne.Media
                 }
                 if (best == null) break;
                 boxes.Remove(best);
-                var (a, c) = best.Split(hist);
-                boxes.Add(a);
-                boxes.Add(c);
+                var (lower, upper) = best.Split(hist);
+                boxes.Add(lower);
+                boxes.Add(upper);
             }
 
             // When there are fewer than 256 boxes, the unused palette entries stay black (0,0,0).
