@@ -102,14 +102,14 @@ internal static class CameraDiagnostic
                         sb.AppendLine("       ouverture : OK");
                         // The response code and data length are written before parsing, so an
                         // empty or failed reply still leaves a trace in the report.
-                        var response = device.ExecuteRead(0x1001, Array.Empty<uint>()); // GetDeviceInfo
+                        var response = device.ExecuteRead(Ptp.OpGetDeviceInfo);
                         sb.AppendLine($"       GetDeviceInfo : {Ptp.Describe(response.Code)} ({response.Data.Length} octets)");
                         if (response.IsOk && response.Data.Length != 0)
                         {
                             var info = PtpDeviceInfo.Parse(response.Data);
                             sb.AppendLine($"       modèle : {info.Manufacturer} {info.Model} · firmware {info.Version}");
-                            sb.AppendLine($"       live view : {(info.Operations.Contains((ushort)0x9203) ? "oui" : "NON")} · "
-                                + $"déclenchement : {(info.Operations.Contains((ushort)0x90C0) ? "oui" : "non")}");
+                            sb.AppendLine($"       live view : {(info.Operations.Contains(Ptp.NikonGetLiveViewImage) ? "oui" : "NON")} · "
+                                + $"déclenchement : {(info.Operations.Contains(Ptp.NikonInitiateCaptureRecInSdram) ? "oui" : "non")}");
                         }
                     }
                     catch (Exception ex)

@@ -337,8 +337,7 @@ public sealed class CameraService : IDisposable
     {
         try
         {
-            var bytes = _device!.Capture();
-            tcs.TrySetResult(bytes);
+            tcs.TrySetResult(_device!.Capture());
         }
         catch (Exception ex)
         {

@@ -72,7 +72,7 @@ public static class CameraSettings
             case ExposureTime:
                 // Both all-ones values, the 32-bit unsigned maximum and the signed maximum, mean
                 // bulb.
-                if (v == 4294967295L || v == 2147483647L) return "Pose B";
+                if (v == uint.MaxValue || v == int.MaxValue) return "Pose B";
                 if (v == 4294967293L) return "Pose T";
                 if (v <= 0) return v.ToString(fr);
                 // ExposureTime is in units of 1/10000 s: 25000 is 2,5 s and 40 is 1/250.

@@ -64,23 +64,23 @@ internal static class Ptp
 /// sont stockés en UTF-16LE avec octet de longueur et terminaison nulle.
 internal sealed class PtpReader
 {
-    private readonly byte[] _b;
-    private int _p;
+    private readonly byte[] _buffer;
+    private int _position;
 
-    public PtpReader(byte[] buffer, int offset = 0) { _b = buffer; _p = offset; }
+    public PtpReader(byte[] buffer, int offset = 0) { _buffer = buffer; _position = offset; }
 
     /// <summary>
     /// This is used to tell whether an optional trailing field is present before reading it.
     /// </summary>
-    public bool HasMore(int count) => _p + count <= _b.Length;
+    public bool HasMore(int count) => _position + count <= _buffer.Length;
 
-    public byte U8() => _b[_p++];
+    public byte U8() => _buffer[_position++];
     /// <summary>
     /// BitConverter follows the machine's byte order, so these reads match PTP's little-endian
     /// layout only on little-endian hosts.
     /// </summary>
-    public ushort U16() { var v = BitConverter.ToUInt16(_b, _p); _p += 2; return v; }
-    public uint U32() { var v = BitConverter.ToUInt32(_b, _p); _p += 4; return v; }
+    public ushort U16() { var v = BitConverter.ToUInt16(_buffer, _position); _position += 2; return v; }
+    public uint U32() { var v = BitConverter.ToUInt32(_buffer, _position); _position += 4; return v; }
 
     public string String()
     {
@@ -89,8 +89,8 @@ internal sealed class PtpReader
         int len = U8();
         // A zero length means an absent string: no characters and no terminator follow.
         if (len == 0) return "";
-        var s = Encoding.Unicode.GetString(_b, _p, len * 2);
-        _p += len * 2;
+        var s = Encoding.Unicode.GetString(_buffer, _position, len * 2);
+        _position += len * 2;
         return s.TrimEnd('\0');
     }
 

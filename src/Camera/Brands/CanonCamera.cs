@@ -83,7 +83,7 @@ internal sealed class CanonCamera : PtpCameraBase
         {
             var r = Call(() => Dev.ExecuteWrite(OpSetDevicePropValueEx, U32Le(12, prop, value)));
             if (r.IsOk) return true;
-            if (r.Code != 0x2019)
+            if (r.Code != Ptp.RespDeviceBusy)
             {
                 Log.Warn($"Canon : réglage 0x{prop:X4} = {value} refusé ({Ptp.Describe(r.Code)}).");
                 return false;
@@ -141,8 +141,7 @@ internal sealed class CanonCamera : PtpCameraBase
     }
 
     /// <summary>Cette propriété est annoncée en octet signé : on la ramène en octet non signé.</summary>
-    private static long Normalize(uint prop, uint raw) => prop == PropendingIndex ? raw & 0xFF : raw;
-    private const uint PropendingIndex = 0xD104;
+    private static long Normalize(uint prop, uint raw) => prop == CameraSettings.CanonExposureComp ? raw & 0xFF : raw;
 
     public override IReadOnlyList<CameraSetting> ReadSettings()
     {
@@ -175,7 +174,7 @@ internal sealed class CanonCamera : PtpCameraBase
         }
         // The value is stored unsigned (0 to 255) but written back as a sign-extended byte,
         // mirroring Normalize; for example 250 becomes (sbyte)-6, sent as 0xFFFFFFFA.
-        uint raw = code == PropendingIndex ? unchecked((uint)(sbyte)(byte)value) : (uint)value;
+        uint raw = code == CameraSettings.CanonExposureComp ? unchecked((uint)(sbyte)(byte)value) : (uint)value;
         if (!SetProp(code, raw)) return "refusé par l'appareil (molette sur M ?)";
         for (int i = 0; i < 10; i++)
         {
@@ -224,8 +223,8 @@ internal sealed class CanonCamera : PtpCameraBase
     {
         if (!_liveView) StartLiveView();
         var r = Call(() => Dev.ExecuteRead(OpGetViewFinderData, 0x0020_0000));
-        if (r.Code is 0x2019 or RespNotReady) return null; // pas encore d'image, ou aperçu interrompu par l'appareil
-        if (!r.IsOk) throw new CameraOperationException("Image d'aperçu Canon : " + Ptp.Describe(r.Code), (ushort)r.Code);
+        if (r.Code is Ptp.RespDeviceBusy or RespNotReady) return null; // pas encore d'image, ou aperçu interrompu par l'appareil
+        if (!r.IsOk) throw new CameraOperationException("Image d'aperçu Canon : " + Ptp.Describe(r.Code), r.Code);
         var data = r.Data;
         int off = 0;
         while (off + 8 <= data.Length)
@@ -266,7 +265,7 @@ internal sealed class CanonCamera : PtpCameraBase
         }
         else r = Call(() => Dev.Execute(OpRemoteRelease));
 
-        if (!r.IsOk) throw new CameraOperationException("Déclenchement Canon refusé : " + Ptp.Describe(r.Code) + (r.Code is 0xA00B or 0x2019 ? " (mise au point impossible ?)" : ""), (ushort)r.Code);
+        if (!r.IsOk) throw new CameraOperationException("Déclenchement Canon refusé : " + Ptp.Describe(r.Code) + (r.Code is 0xA00B or Ptp.RespDeviceBusy ? " (mise au point impossible ?)" : ""), r.Code);
 
         var sw = Stopwatch.StartNew();
         while (sw.Elapsed < TimeSpan.FromSeconds(15))

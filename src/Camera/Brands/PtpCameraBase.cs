@@ -44,7 +44,7 @@ internal abstract class PtpCameraBase : ICameraDevice
                 // A device rejected by the filter is disposed here, so every path that does not
                 // return it releases it.
                 if (!accept(info)) { device.Dispose(); continue; }
-                Log.Info($"{brand} : {info.Manufacturer} {info.Model}, firmware {info.Version}. Commandes PTP : {string.Join(" ", System.Linq.Enumerable.Select(info.Operations, o => o.ToString("X4")))}");
+                Log.Info($"{brand} : {info.Manufacturer} {info.Model}, firmware {info.Version}. Commandes PTP : {string.Join(" ", info.Operations.Select(o => o.ToString("X4")))}");
                 return (device, info);
             }
             catch (Exception ex) { Log.Warn($"Ouverture de « {entry.FriendlyName} » impossible : {ex.Message}"); device?.Dispose(); }
@@ -108,7 +108,7 @@ internal abstract class PtpCameraBase : ICameraDevice
             ushort format = BitConverter.ToUInt16(info.Data, 4);
             // Only format 0x3801 is downloaded; if ObjectInfo cannot be read the object is fetched
             // anyway and checked by marker.
-            if (format != 0x3801) { Log.Info($"Objet 0x{handle:X8} ignoré (format 0x{format:X4} : réglez l'appareil en JPEG)."); return null; }
+            if (format != Ptp.FormatExifJpeg) { Log.Info($"Objet 0x{handle:X8} ignoré (format 0x{format:X4} : réglez l'appareil en JPEG)."); return null; }
         }
         var data = Call(() => Dev.ExecuteRead(Ptp.OpGetObject, handle));
         // Payloads under 1000 bytes are treated as not being a photo.

@@ -125,9 +125,9 @@ internal sealed class SonyCamera : PtpCameraBase
 
     private Dictionary<ushort, SonyProp> ReadAllProps()
     {
-        var list = new Dictionary<ushort, SonyProp>();
+        var props = new Dictionary<ushort, SonyProp>();
         var r = Call(() => Dev.ExecuteRead(OpGetAllDevicePropData));
-        if (!r.IsOk || r.Data.Length < 8) return list;
+        if (!r.IsOk || r.Data.Length < 8) return props;
         var d = r.Data;
         // Skips the 8-byte header, so entries are read from byte 8 until fewer than 6 bytes
         // remain.
@@ -148,27 +148,27 @@ internal sealed class SonyCamera : PtpCameraBase
                 var allowed = new List<long>();
                 if (form == 1)
                 {
-                    var mn = Value(d, ref p, type); var mx = Value(d, ref p, type); var st = Value(d, ref p, type);
-                    if (mn.HasValue && mx.HasValue && st is > 0)
+                    var min = Value(d, ref p, type); var max = Value(d, ref p, type); var step = Value(d, ref p, type);
+                    if (min.HasValue && max.HasValue && step is > 0)
                     {
-                        long steps = (mx.Value - mn.Value) / st.Value;
+                        long steps = (max.Value - min.Value) / step.Value;
                         // Ranges are expanded only up to 400 steps; wider ones leave Allowed
                         // empty, e.g. 0 to 1000 in steps of 1 gives 1000 steps and nothing is
                         // listed.
-                        if (steps <= 400) for (long v2 = mn.Value; v2 <= mx.Value; v2 += st.Value) allowed.Add(v2);
+                        if (steps <= 400) for (long v = min.Value; v <= max.Value; v += step.Value) allowed.Add(v);
                     }
                 }
                 else if (form == 2)
                 {
                     ushort n = BitConverter.ToUInt16(d, p); p += 2;
-                    for (int i = 0; i < n; i++) { var v2 = Value(d, ref p, type); if (v2 != null) allowed.Add(v2.Value); }
+                    for (int i = 0; i < n; i++) { var value = Value(d, ref p, type); if (value != null) allowed.Add(value.Value); }
                 }
                 // Entries whose current value is a string are parsed past but not kept.
-                if (current != null) list[code] = new SonyProp(code, type, writable == 1 && get == 1, current.Value, allowed);
+                if (current != null) props[code] = new SonyProp(code, type, writable == 1 && get == 1, current.Value, allowed);
             }
         }
         catch (Exception ex) when (ex is ArgumentException or IndexOutOfRangeException or NotSupportedException) { }
-        return list;
+        return props;
     }
 
     private static int SizeOf(ushort type) => type switch { 0x01 or 0x02 => 1, 0x03 or 0x04 => 2, 0x05 or 0x06 => 4, 0x07 or 0x08 => 8, 0x09 or 0x0A => 16, _ => -1 };
@@ -211,8 +211,7 @@ internal sealed class SonyCamera : PtpCameraBase
         // ms; otherwise it falls through to stepping.
         if (size is 1 or 2 or 4 && Call(() => Dev.ExecuteWrite(OpSetControlDeviceA, CameraSettings.Encode(prop.Type, value), code)).IsOk)
         {
-            var sent = WaitFor(code, value, 800);
-            if (sent == value) return Done(code, value);
+            if (WaitFor(code, value, 800) == value) return Done(code, value);
         }
 
         // Sinon on tourne la molette d'un cran à la fois vers la valeur
@@ -228,8 +227,7 @@ internal sealed class SonyCamera : PtpCameraBase
             if (invert) up = !up;
             Call(() => Dev.ExecuteWrite(OpSetControlDeviceB, new byte[] { up ? (byte)0x01 : (byte)0xFF }, code));
             // Waits for any change from the previous value, not for the target itself.
-            var after = WaitFor(code, current, 600, changed: true);
-            long now = after ?? current;
+            long now = WaitFor(code, current, 600, changed: true) ?? current;
             if (now == current)
             { if (++stuck >= 3) break; continue; }
             stuck = 0;
@@ -274,7 +272,7 @@ internal sealed class SonyCamera : PtpCameraBase
         // 0xD20D packs a fraction as numerator in the high 16 bits and denominator in the low 16,
         // so 1/250 ranks 0.004 and 0 ranks highest; for 0xD21E the all-ones low 24 bits rank
         // lowest.
-        return code switch { 0xD20D => v == 0 ? 1e6 : ((v >> 16) & 0xFFFF) / (double)Math.Max(1L, v & 0xFFFF), 0xD21E => (v & 0xFFFFFF) == 0xFFFFFF ? 0 : v & 0xFFFFFF, _ => v };
+        return code switch { CameraSettings.SonyShutter => v == 0 ? 1e6 : ((v >> 16) & 0xFFFF) / (double)Math.Max(1L, v & 0xFFFF), CameraSettings.SonyIso => (v & 0xFFFFFF) == 0xFFFFFF ? 0 : v & 0xFFFFFF, _ => v };
     }
 
     // Le drapeau que l'appareil lève dès qu'une photo est prête.

@@ -66,7 +66,7 @@ namespace NorlaZa.Borne.Camera.Nikon
             {
                 var found = NikonProbe.FindNikonDevice();
                 if (found.HasValue)
-                    devices.Add(new MtpDevice.DeviceEntry(found.Value.Item2, found.Value.Item1, "Nikon Corporation"));
+                    devices.Add(new MtpDevice.DeviceEntry(found.Value.Id, found.Value.Name, "Nikon Corporation"));
             }
 
             foreach (MtpDevice.DeviceEntry entry in devices)

@@ -185,8 +185,8 @@ internal static class NikonProbe
                      $"{d.FriendlyName} / {d.Manufacturer} / {d.Id}")));
             // A device missing from the WPD list is retried through the WinRT id, which can still
             // open.
-            var info = all.FirstOrDefault(NikonCamera.IsNikonEntry);
-            if (info is null)
+            var entry = all.FirstOrDefault(NikonCamera.IsNikonEntry);
+            if (entry is null)
             {
                 // L'appareil n'est pas dans la liste WPD : la détection
                 // WinRT connaît l'identifiant, on tente l'ouverture directe.
@@ -194,36 +194,36 @@ internal static class NikonProbe
                 if (viaWinrt is null) { Step("aucun Nikon → fin"); return 2; }
                 Step("2b. pas dans la liste WPD : ouverture directe avec l'identifiant Windows");
                 // The manufacturer is filled in here because the WinRT result carries none.
-                info = new MtpDevice.DeviceEntry(viaWinrt.Value.Id, viaWinrt.Value.Name,
+                entry = new MtpDevice.DeviceEntry(viaWinrt.Value.Id, viaWinrt.Value.Name,
                     "Nikon Corporation");
             }
-            Step($"3. ouverture de {info.Id}…");
-            using var device = MtpDevice.Open(info.Id);
+            Step($"3. ouverture de {entry.Id}…");
+            using var device = MtpDevice.Open(entry.Id);
             Step("3. ouvert");
 
             Step("4. GetDeviceInfo…");
-            var info2 = device.ExecuteRead(Ptp.OpGetDeviceInfo);
-            Step($"4. réponse {Ptp.Describe(info2.Code)}, {info2.Data.Length} octets");
+            var deviceInfoReply = device.ExecuteRead(Ptp.OpGetDeviceInfo);
+            Step($"4. réponse {Ptp.Describe(deviceInfoReply.Code)}, {deviceInfoReply.Data.Length} octets");
             // Return code 3 means a communication error and matches the text in Describe.
-            if (!info2.IsOk) return 3;
+            if (!deviceInfoReply.IsOk) return 3;
             // Everything after this depends on the parsed lists of operations and properties, so
             // commands the camera does not advertise are never sent.
-            var dev = PtpDeviceInfo.Parse(info2.Data);
-            Step($"4. {dev.Manufacturer} {dev.Model}, firmware {dev.Version}, "
-                 + $"{dev.Operations.Count} commandes : "
-                 + string.Join(" ", dev.Operations.Select(o => o.ToString("X4"))));
+            var deviceInfo = PtpDeviceInfo.Parse(deviceInfoReply.Data);
+            Step($"4. {deviceInfo.Manufacturer} {deviceInfo.Model}, firmware {deviceInfo.Version}, "
+                 + $"{deviceInfo.Operations.Count} commandes : "
+                 + string.Join(" ", deviceInfo.Operations.Select(o => o.ToString("X4"))));
 
             // DeviceReady (0x90C8) si l'appareil le propose.
-            if (dev.Operations.Contains((ushort)0x90C8))
+            if (deviceInfo.Operations.Contains(Ptp.NikonDeviceReady))
             {
                 Step("5. DeviceReady…");
-                var dr = device.Execute(0x90C8);
+                var dr = device.Execute(Ptp.NikonDeviceReady);
                 Step("5. réponse " + Ptp.Describe(dr.Code));
             }
 
             Step("6. batterie…");
             // Propriété BatteryLevel (0x5001).
-            var battery = device.ExecuteRead(Ptp.OpGetDevicePropValue, 0x5001u);
+            var battery = device.ExecuteRead(Ptp.OpGetDevicePropValue, Ptp.PropBatteryLevel);
             // Only the first byte is shown as a percentage. An empty payload leaves out the value
             // instead of failing.
             Step("6. réponse " + Ptp.Describe(battery.Code)
@@ -235,7 +235,7 @@ internal static class NikonProbe
             {
                 // Only properties listed in the device info are queried, which keeps unsupported
                 // requests away from the driver.
-                if (!dev.Properties.Contains(code)) { Step($"6b. {label} : non proposé"); continue; }
+                if (!deviceInfo.Properties.Contains(code)) { Step($"6b. {label} : non proposé"); continue; }
                 var d = device.ExecuteRead(Ptp.OpGetDevicePropDesc, code);
                 if (!d.IsOk) { Step($"6b. {label} : {Ptp.Describe(d.Code)}"); continue; }
                 try
@@ -250,10 +250,10 @@ internal static class NikonProbe
             }
 
             // Live view Nikon : démarrage 0x9201, image 0x9203, arrêt 0x9202.
-            if (dev.Operations.Contains((ushort)0x9201))
+            if (deviceInfo.Operations.Contains(Ptp.NikonStartLiveView))
             {
                 Step("7. démarrage du live view…");
-                var sr = device.Execute(0x9201);
+                var sr = device.Execute(Ptp.NikonStartLiveView);
                 Step("7. réponse " + Ptp.Describe(sr.Code));
 
                 // Polling stops at 20 tries. An OK reply of 1000 bytes or less is treated as not
@@ -262,8 +262,8 @@ internal static class NikonProbe
                 {
                     for (int i = 0; i < 20; i++)
                     {
-                        System.Threading.Thread.Sleep(150);
-                        var got = device.ExecuteRead(0x9203);
+                        Thread.Sleep(150);
+                        var got = device.ExecuteRead(Ptp.NikonGetLiveViewImage);
                         Step($"8. image live view {i + 1} : "
                              + Ptp.Describe(got.Code)
                              + $", {got.Data.Length} octets");
@@ -275,7 +275,7 @@ internal static class NikonProbe
                     Step("9. arrêt du live view…");
                     // Live view is always stopped once it has been started, even when no frame
                     // arrived or a poll failed, so the camera is not left in live view.
-                    var stopped = device.Execute(0x9202);
+                    var stopped = device.Execute(Ptp.NikonEndLiveView);
                     Step("9. réponse " + Ptp.Describe(stopped.Code));
                 }
             }
