@@ -241,7 +241,7 @@ public partial class OperatorWindow
         WifiActive.IsChecked = partage.WifiLocal.Active;
         WifiName.Text = partage.WifiLocal.Nom;
         WifiPassword.Text = partage.WifiLocal.MotDePasse ?? "";
-        WifiPort.Text = partage.WifiLocal.Port.ToString(System.Globalization.CultureInfo.InvariantCulture);
+        WifiPort.Text = partage.WifiLocal.Port.ToString(CultureInfo.InvariantCulture);
         var address = LocalShareServer.DetectLocalAddress();
         WifiAddress.Text = address != null
             ? "Adresse de la borne sur le réseau : " + address

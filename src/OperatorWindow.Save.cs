@@ -119,12 +119,12 @@ public partial class OperatorWindow
             // Live view and sharing are reapplied only after both configurations have been saved.
             _camera.SetLiveView(cfg.LiveViewPermanent);
             App.Share.ApplySettings();
-            Core.Log.Info("Réglages opérateur enregistrés.");
+            Log.Info("Réglages opérateur enregistrés.");
             return true;
         }
         catch (Exception ex)
         {
-            Core.Log.Error("Enregistrement des réglages impossible", ex);
+            Log.Error("Enregistrement des réglages impossible", ex);
             MessageBox.Show(this, "Enregistrement impossible : " + ex.Message, "Espace opérateur");
             return false;
         }
@@ -170,11 +170,11 @@ public partial class OperatorWindow
     private void OnShutdown(object sender, RoutedEventArgs e)
     {
         if (MessageBox.Show(this, "Éteindre l'ordinateur de la borne ?", "Espace opérateur", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        Core.Log.Info("Extinction du PC demandée par l'opérateur.");
+        Log.Info("Extinction du PC demandée par l'opérateur.");
         // The five-second delay lets the window close before the system goes down; a failure to
         // start shutdown is only logged and the app still closes.
         try { Process.Start(new ProcessStartInfo("shutdown", "/s /t 5") { CreateNoWindow = true, UseShellExecute = false }); }
-        catch (Exception ex) { Core.Log.Error("Extinction impossible", ex); }
+        catch (Exception ex) { Log.Error("Extinction impossible", ex); }
         QuitRequested = true;
         Close();
     }
@@ -202,7 +202,7 @@ public partial class OperatorWindow
             // The path is quoted so folders with spaces open as one argument.
             Process.Start(new ProcessStartInfo("explorer.exe", "\"" + path + "\"") { UseShellExecute = true });
         }
-        catch (Exception ex) { Core.Log.Error("Ouverture du dossier impossible", ex); }
+        catch (Exception ex) { Log.Error("Ouverture du dossier impossible", ex); }
     }
 
     private void OnResetDemo(object sender, RoutedEventArgs e)
@@ -212,12 +212,12 @@ public partial class OperatorWindow
         {
             // force: true replaces the current event; the window closes only when the install
             // succeeds, otherwise the error is shown and it stays open.
-            Core.DefaultAssets.Install(overwrite: true);
+            DefaultAssets.Install(overwrite: true);
             Close();
         }
         catch (Exception ex)
         {
-            Core.Log.Error("Réinstallation de la démo impossible", ex);
+            Log.Error("Réinstallation de la démo impossible", ex);
             MessageBox.Show(this, ex.Message, "Espace opérateur");
         }
     }

@@ -28,7 +28,7 @@ public partial class OperatorWindow
             printers.AddRange(PrintService.GetPrinters());
             foreach (var sortie in new[] { "Bande", "Pano" })
             {
-                var (combo, paperCombo, hotFolder, status, info) = Secondary(sortie);
+                var (combo, _, hotFolder, _, _) = Secondary(sortie);
                 var saved = SavedSortie(sortie);
                 combo.ItemsSource = printers;
                 combo.SelectedItem = printers.FirstOrDefault(p => p == saved.Imprimante) ?? MainPrinterLabel;
@@ -53,7 +53,7 @@ public partial class OperatorWindow
 
     private void LoadSecondaryPapers(string prefix, string? selected)
     {
-        var (combo, paperCombo, hotFolder, status, info) = Secondary(prefix);
+        var (combo, paperCombo, _, _, _) = Secondary(prefix);
         var printer = combo.SelectedItem as string;
         // A secondary output left on the main printer label (or with nothing selected) lists the
         // papers of the main printer, since that is where it will print.
@@ -78,7 +78,7 @@ public partial class OperatorWindow
         {
             // This entry must match the text passed by OnCaptureHotFolderSettings, which selects
             // it after a capture.
-            papers.Add("Réglages copiés de Hot Folder Print");
+            papers.Add(PrintService.CopiedSettingsPaper);
             papers.AddRange(PrintService.CustomPanoramaPapers);
         }
         paperCombo.ItemsSource = papers;
@@ -112,7 +112,7 @@ public partial class OperatorWindow
         PrinterInfo.Text = PrinterQueues.Describe(PrinterCombo.SelectedItem as string);
         foreach (var prefix in new[] { "Bande", "Pano" })
         {
-            var printer = Secondary(prefix).Item1.SelectedItem as string;
+            var printer = Secondary(prefix).Printer.SelectedItem as string;
             var text = printer is null || printer == MainPrinterLabel ? "" : PrinterQueues.Describe(printer);
             (prefix == "Bande" ? BandePrinterInfo : PanoPrinterInfo).Text = text;
         }
@@ -155,7 +155,7 @@ public partial class OperatorWindow
         LoadPapers();
         foreach (var sortie in new[] { "Bande", "Pano" })
         {
-            LoadSecondaryPapers(sortie, PaperValue(Secondary(sortie).Item2));
+            LoadSecondaryPapers(sortie, PaperValue(Secondary(sortie).Paper));
         }
         RefreshSecondaryStatus();
     }
@@ -293,7 +293,7 @@ public partial class OperatorWindow
             // The hot folder is cleared so the route sends directly to the printer with the
             // captured settings instead of handing the file to the hot-folder tool.
             PanoHotFolder.Text = "";
-            LoadSecondaryPapers("Pano", "Réglages copiés de Hot Folder Print");
+            LoadSecondaryPapers("Pano", PrintService.CopiedSettingsPaper);
             PanoCaptureStatus.Text = $"  ✓ Réglages copiés : {captured.Describe}. Le dossier Hot Folder a été vidé : faites une « Impression test » (sans Hot Folder), puis Enregistrer.";
             RefreshSecondaryStatus();
         }
@@ -356,7 +356,7 @@ public partial class OperatorWindow
         var route = PrintRouting.For(PrintConfigFromUi(), type);
         if (!route.Usable)
         {
-            ui.Item5.Text = "Choisissez une imprimante ou un dossier d'impression.";
+            ui.TestResult.Text = "Choisissez une imprimante ou un dossier d'impression.";
             return;
         }
         var templates = TemplateConfig.LoadAll().Where(t => t.TypeTirage == type).ToList();
@@ -368,11 +368,11 @@ public partial class OperatorWindow
         var refusal = route.Refusal(template);
         if (refusal is not null)
         {
-            ui.Item5.Text = $"« {template.Nom} » : {refusal}.";
+            ui.TestResult.Text = $"« {template.Nom} » : {refusal}.";
             return;
         }
         button.IsEnabled = false;
-        ui.Item5.Text = "Préparation de l'impression test…";
+        ui.TestResult.Text = "Préparation de l'impression test…";
         // Read on the UI thread before Task.Run, so the background work does not touch _event.
         var eventName = _event.Nom;
         var eventDate = _event.Date;
@@ -388,12 +388,12 @@ public partial class OperatorWindow
                 Imaging.Compositor.Compose(template, photos, false, file, null, null, "bas_droite", eventName, eventDate);
                 PrintRouting.Send(route, file);
             });
-            ui.Item5.Text = $"Envoyée ({template.Nom}) → {route.Describe}.";
+            ui.TestResult.Text = $"Envoyée ({template.Nom}) → {route.Describe}.";
         }
         catch (Exception exception)
         {
             Log.Error($"Impression test {type} impossible", exception);
-            ui.Item5.Text = $"Échec : {exception.Message}";
+            ui.TestResult.Text = $"Échec : {exception.Message}";
         }
         finally
         {
@@ -449,10 +449,10 @@ public partial class OperatorWindow
         PaymentPortCombo.ItemsSource = ports;
         PaymentPortCombo.Text = pay.PortCom;
         PaymentTestMode.IsChecked = (Owner as MainWindow)?.PaymentTestMode ?? false;
-        var d = App.Config.Distance;
-        RemoteActive.IsChecked = d.Actif;
-        RemotePreview.IsChecked = d.EnvoyerApercu;
-        RemoteUrl.Text = d.Url ?? "https://dashboard.kiosk-remote.example/";
+        var distance = App.Config.Distance;
+        RemoteActive.IsChecked = distance.Actif;
+        RemotePreview.IsChecked = distance.EnvoyerApercu;
+        RemoteUrl.Text = distance.Url ?? "https://dashboard.kiosk-remote.example/";
         // The code box is emptied on each load rather than refilled from the configuration.
         RemoteCode.Text = "";
         ShowRustDeskInfo();
@@ -461,24 +461,24 @@ public partial class OperatorWindow
 
     private void RefreshRemoteStatus()
     {
-        var d = App.Config.Distance;
+        var distance = App.Config.Distance;
         var agent = App.Remote;
-        if (!d.Paired)
+        if (!distance.Paired)
         {
             RemoteStatus.Text = "Non connectée au tableau de bord";
             RemoteStatus.Foreground = Warning;
             RemoteDetail.Text = "";
             return;
         }
-        if (!d.Actif)
+        if (!distance.Actif)
         {
-            RemoteStatus.Text = $"Connectée en tant que « {d.NomDistant} », gestion à distance désactivée";
+            RemoteStatus.Text = $"Connectée en tant que « {distance.NomDistant} », gestion à distance désactivée";
             RemoteStatus.Foreground = Warning;
             RemoteDetail.Text = "";
             return;
         }
         var online = agent?.Online == true;
-        RemoteStatus.Text = online ? $"En ligne · « {d.NomDistant} »" : $"Hors ligne · « {d.NomDistant} »";
+        RemoteStatus.Text = online ? $"En ligne · « {distance.NomDistant} »" : $"Hors ligne · « {distance.NomDistant} »";
         RemoteStatus.Foreground = online ? Ok : Warning;
         RemoteDetail.Text = agent?.LastContact is { } last
             ? $"Dernier contact : {last:HH:mm:ss}" + (agent.LastError.Length > 0 ? " · " + agent.LastError : "")
@@ -519,13 +519,13 @@ public partial class OperatorWindow
                 Log.Warn("Paiement : mode test activé par l'opérateur.");
             }
         }
-        var d = App.Config.Distance;
-        d.Actif = RemoteActive.IsChecked == true;
-        d.EnvoyerApercu = RemotePreview.IsChecked == true;
+        var distance = App.Config.Distance;
+        distance.Actif = RemoteActive.IsChecked == true;
+        distance.EnvoyerApercu = RemotePreview.IsChecked == true;
         // An empty address leaves the saved dashboard address unchanged.
         if (RemoteUrl.Text.Trim().Length > 0)
         {
-            d.Url = RemoteUrl.Text.Trim();
+            distance.Url = RemoteUrl.Text.Trim();
         }
         return true;
     }

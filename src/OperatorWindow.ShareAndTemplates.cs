@@ -463,7 +463,7 @@ public partial class OperatorWindow
             {
                 // Ne réagir que lorsque l'on touche la carte elle-même : les cases et
                 // boutons qu'elle contient gèrent déjà leur propre comportement.
-                if (e.OriginalSource is System.Windows.DependencyObject origin && FindParent<ButtonBase>(origin) != null) return;
+                if (e.OriginalSource is DependencyObject origin && FindParent<ButtonBase>(origin) != null) return;
                 _selectedId = id;
                 BuildGallery();
             };

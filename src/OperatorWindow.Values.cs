@@ -76,7 +76,7 @@ public partial class OperatorWindow
         // Picks the allowed step closest to the stored opacity, so any stored value lands on one
         // of the five entries. For example, 40 sits 5 from 35 and 15 from 55, so it shows as 35.
         // On a tie, OrderBy keeps array order, so 45 goes to 55.
-        int opacity = opacities.OrderBy(o => System.Math.Abs(o - _event.CompteAReboursOpacite)).First();
+        int opacity = opacities.OrderBy(o => Math.Abs(o - _event.CompteAReboursOpacite)).First();
         CountdownOpacityCombo.SelectedValue = opacity.ToString();
         MirrorLive.IsChecked = _event.MiroirLiveView;
         FormatPhoto.IsChecked = _event.Formats.Photo;
@@ -98,7 +98,7 @@ public partial class OperatorWindow
         }
         // Template ids are compared case-insensitively, so "Classic" and "classic" count as the
         // same offered template.
-        _offeredIds = new HashSet<string>(_event.ModelesProposes, System.StringComparer.OrdinalIgnoreCase);
+        _offeredIds = new HashSet<string>(_event.ModelesProposes, StringComparer.OrdinalIgnoreCase);
         ReloadTemplates(_event.Modele);
         var anim = _event.Animations;
         Select(GifCountCombo, new[] { 2, 3, 4, 5, 6, 8 }, anim.GifPhotos, 4);
@@ -134,7 +134,7 @@ public partial class OperatorWindow
             var store = new SessionStore(_event);
             PhotosInfo.Text = $"{store.CountSessions()} création(s) enregistrée(s) pour « {_event.Nom} » dans {store.EventFolder}";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             PhotosInfo.Text = ex.Message;
         }
@@ -163,8 +163,8 @@ public partial class OperatorWindow
         // Choice values are compared as doubles within 0.01, so a stored 2 matches the 2.0 entry
         // and 1.5 matches 1.5. If neither the current value nor the fallback matches, the
         // selection is null.
-        combo.SelectedItem = choices.FirstOrDefault(c => System.Math.Abs(System.Convert.ToDouble(c.Value) - current) < 0.01)
-            ?? choices.FirstOrDefault(c => System.Math.Abs(System.Convert.ToDouble(c.Value) - fallback) < 0.01);
+        combo.SelectedItem = choices.FirstOrDefault(c => Math.Abs(Convert.ToDouble(c.Value) - current) < 0.01)
+            ?? choices.FirstOrDefault(c => Math.Abs(Convert.ToDouble(c.Value) - fallback) < 0.01);
     }
 
     private void LoadPrinters(string? selected)
@@ -238,10 +238,10 @@ public partial class OperatorWindow
                 PrinterStatus.Text = status;
                 // Readiness is read from the status text. Only a string starting with "Prête"
                 // counts as ready; anything else, including "État inconnu", shows as a warning.
-                var ready = status.StartsWith("Prête", System.StringComparison.Ordinal);
+                var ready = status.StartsWith("Prête", StringComparison.Ordinal);
                 PrinterDot.Fill = printer == null ? Error : ready ? Ok : Warning;
                 PrinterChip.Text = printer == null ? "Aucune imprimante" : $"{printer} · {status}";
-            }, System.Threading.Tasks.TaskScheduler.FromCurrentSynchronizationContext());
+            }, TaskScheduler.FromCurrentSynchronizationContext());
     }
 
     private void OnColorChanged(object sender, TextChangedEventArgs e) => UpdateSwatches();
@@ -258,7 +258,7 @@ public partial class OperatorWindow
         SwatchText.Background = Theme.Brush(Theme.Parse(ColorText.Text, Colors.Transparent));
     }
 
-    private void OnResetColors(object sender, System.Windows.RoutedEventArgs e)
+    private void OnResetColors(object sender, RoutedEventArgs e)
     {
         // Uses the defaults of a fresh CouleursConfig. Setting the text boxes fires
         // OnColorChanged, which updates the swatches.
@@ -268,7 +268,7 @@ public partial class OperatorWindow
         ColorText.Text = couleurs.Texte;
     }
 
-    private void OnPrinterChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+    private void OnPrinterChanged(object sender, SelectionChangedEventArgs e)
     {
         // The printer info refreshes even during loading; only the paper reload and status queries
         // wait until loading is finished.
@@ -282,13 +282,13 @@ public partial class OperatorWindow
         RefreshSecondaryStatus();
     }
 
-    private void OnRefreshPrinters(object sender, System.Windows.RoutedEventArgs e)
+    private void OnRefreshPrinters(object sender, RoutedEventArgs e)
     {
         LoadPrinters(PrinterCombo.SelectedItem as string);
         LoadSecondaryPrinters();
     }
 
-    private void OnReconnect(object sender, System.Windows.RoutedEventArgs e)
+    private void OnReconnect(object sender, RoutedEventArgs e)
     {
         // The selected mode is applied first, so the reconnection uses the mode now shown in the
         // combo rather than the previous one.
@@ -299,7 +299,7 @@ public partial class OperatorWindow
 
     // Lance le diagnostic de l'appareil photo et affiche son rapport. En arrière-plan :
     // le déclenchement peut prendre quelques secondes.
-    private async void OnCameraDiagnostic(object sender, System.Windows.RoutedEventArgs e)
+    private async void OnCameraDiagnostic(object sender, RoutedEventArgs e)
     {
         var button = (Button)sender;
         // The button stays disabled until the diagnostic returns or throws, which prevents a
@@ -322,39 +322,39 @@ public partial class OperatorWindow
         var textBox = new TextBox
         {
             Text = text, IsReadOnly = true,
-            FontFamily = new FontFamily("Consolas"), FontSize = 13, TextWrapping = System.Windows.TextWrapping.NoWrap,
-            VerticalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto,
-            HorizontalScrollBarVisibility = System.Windows.Controls.ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 12),
+            FontFamily = new FontFamily("Consolas"), FontSize = 13, TextWrapping = TextWrapping.NoWrap,
+            VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+            HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 0, 0, 12),
         };
         var copy = new Button { Content = "Copier le rapport", Style = (Style)FindResource("OpButton"), Margin = new Thickness(0, 0, 12, 0) };
         var close = new Button { Content = "Fermer", Style = (Style)FindResource("OpButtonSecondary") };
-        var path = new System.Windows.Controls.TextBlock
+        var path = new TextBlock
         {
             Text = file != null ? "Enregistré aussi dans : " + file : "",
-            Foreground = Brushes.Gray, VerticalAlignment = System.Windows.VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0),
-            TextWrapping = System.Windows.TextWrapping.Wrap,
+            Foreground = Brushes.Gray, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(16, 0, 0, 0),
+            TextWrapping = TextWrapping.Wrap,
         };
-        var bar = new System.Windows.Controls.StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+        var bar = new StackPanel { Orientation = Orientation.Horizontal };
         bar.Children.Add(copy);
         bar.Children.Add(close);
         bar.Children.Add(path);
-        DockPanel.SetDock(bar, System.Windows.Controls.Dock.Bottom);
+        DockPanel.SetDock(bar, Dock.Bottom);
         var content = new DockPanel { Margin = new Thickness(18) };
         // The bar must be added before the text box: the last child of a DockPanel fills the
         // remaining space.
         content.Children.Add(bar);
         content.Children.Add(textBox);
-        var window = new System.Windows.Window
+        var window = new Window
         {
             Title = title, Owner = this, Width = 900, Height = 640,
-            WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner,
+            WindowStartupLocation = WindowStartupLocation.CenterOwner,
             Content = content, Background = Brushes.White,
         };
         copy.Click += (_, _) =>
         {
             // Clipboard access can fail when another process holds it. The failure is shown on the
             // button instead of being raised.
-            try { System.Windows.Clipboard.SetText(text); copy.Content = "Copié ✓"; } catch { copy.Content = "Copie impossible"; }
+            try { Clipboard.SetText(text); copy.Content = "Copié ✓"; } catch { copy.Content = "Copie impossible"; }
         };
         close.Click += (_, _) => window.Close();
         window.ShowDialog();
@@ -370,7 +370,7 @@ public partial class OperatorWindow
         App.Config.ModeAppareil = mode;
     }
 
-    private async void OnTestPrint(object sender, System.Windows.RoutedEventArgs e)
+    private async void OnTestPrint(object sender, RoutedEventArgs e)
     {
         var button = (Button)sender;
         var printer = PrinterCombo.SelectedItem as string;
@@ -409,14 +409,14 @@ public partial class OperatorWindow
                     .ToList();
                 // The file name has one-second resolution, so two test prints within the same
                 // second write the same file.
-                var jpg = System.IO.Path.Combine(Paths.Root, "tests", $"test_{System.DateTime.Now:yyyyMMdd_HHmmss}.jpg");
+                var jpg = Path.Combine(Paths.Root, "tests", $"test_{DateTime.Now:yyyyMMdd_HHmmss}.jpg");
                 Compositor.Compose(template, photos, false, jpg, null, null, "bas_droite", eventName, eventDate);
                 // A single copy is sent.
                 PrintRouting.Send(route, jpg, 1);
             });
             TestPrintResult.Text = $"Impression test envoyée ({template.Nom}) → {route.Describe}.";
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.Error("Impression test impossible", ex);
             TestPrintResult.Text = "Échec : " + ex.Message;
@@ -430,7 +430,7 @@ public partial class OperatorWindow
     private static string? PaperValue(ComboBox combo)
         => combo.SelectedIndex > 0 ? combo.SelectedItem as string : null;
 
-    private void OnSaveClose(object sender, System.Windows.RoutedEventArgs e)
+    private void OnSaveClose(object sender, RoutedEventArgs e)
     {
         // The window closes only when SaveAll reports success. On failure it stays open so the
         // settings can be corrected.

@@ -193,16 +193,15 @@ public partial class OperatorWindow
     }
 
     /// <summary>Copie les photos d'un événement dans un zip, en signalant le pourcentage dans <paramref name="status"/>.</summary>
-    private async System.Threading.Tasks.Task ExportPhotosAsync(EventLibrary.Entry ev, string zipPath, TextBlock status)
+    private async Task ExportPhotosAsync(EventLibrary.Entry ev, string zipPath, TextBlock status)
     {
         status.Text = $"Copie des photos de « {ev.Nom} »… 0 %";
         try
         {
-            var copied = 0;
             var progress = new Progress<int>(p => status.Text = $"Copie des photos de « {ev.Nom} »… {p} %");
             // The copy runs off the UI thread; Progress<int> was created on the UI thread, so its
             // callback updates the status text there.
-            copied = await System.Threading.Tasks.Task.Run(() => EventLibrary.ExportPhotos(ev.Id, zipPath, progress));
+            var copied = await Task.Run(() => EventLibrary.ExportPhotos(ev.Id, zipPath, progress));
             // A count of zero is reported as "no photos", not as a success, so the operator can
             // tell an empty zip apart.
             status.Text = copied == 0 ? $"Aucune photo pour « {ev.Nom} » sur cette borne." : $"✓ {copied} fichier(s) copiés dans {zipPath}.";

@@ -17,7 +17,7 @@ namespace NorlaZa.Borne
     public partial class OperatorWindow : Window
     {
         bool _autofocusLoading;
-        Core.UsbKeys.Key? _usbKey;
+        UsbKeys.Key? _usbKey;
 
         private void OnTestShot(object sender, RoutedEventArgs e)
         {
@@ -53,7 +53,7 @@ namespace NorlaZa.Borne
                 {
                     var state = await _camera.RunOnCameraAsync(d => d.ReadSettings()).ConfigureAwait(true);
                     // Setting 0xD054 is left out of the summary shown under the test shot.
-                    summary = string.Join(" · ", state.Where(s => s.Code != 0xD054)
+                    summary = string.Join(" · ", state.Where(s => s.Code != CameraSettings.NikonIsoAuto)
                                                       .Select(s => s.Label(s.Current)));
                 }
                 catch (Exception) { /* le résumé est un bonus */ }
@@ -102,9 +102,9 @@ namespace NorlaZa.Borne
             // hex digits, for example 0x500E gives "500E", the same form the apply step stores.
             CameraSettingsStatus.Text = "Réglages remis à chaque branchement : "
                 + string.Join(" · ", CameraSettings.Supported
-                    .Where(s => saved.ContainsKey(s.Item1.ToString("X4")))
-                    .Select(s => CameraSettings.Format(s.Item1,
-                        saved[s.Item1.ToString("X4")])));
+                    .Where(s => saved.ContainsKey(s.Code.ToString("X4")))
+                    .Select(s => CameraSettings.Format(s.Code,
+                        saved[s.Code.ToString("X4")])));
         }
 
         private async void OnCameraSettingsRead(object sender, RoutedEventArgs e)
@@ -186,14 +186,14 @@ namespace NorlaZa.Borne
             // Disabled boxes (read-only in the current mode) and boxes with no long value selected
             // are left out, so they are neither sent nor remembered.
             var wanted = _settingBoxes
-                .Where(kv => kv.Value.Item2.IsEnabled && kv.Value.Item2.SelectedValue is long)
-                .Select(kv => (kv.Key, (long)kv.Value.Item2.SelectedValue!))
+                .Where(kv => kv.Value.Box.IsEnabled && kv.Value.Box.SelectedValue is long)
+                .Select(kv => (Code: kv.Key, Value: (long)kv.Value.Box.SelectedValue!))
                 .ToList();
             // L'ordre compte : celui de la liste des réglages pris en charge.
-            var order = CameraSettings.Supported.Select(s => s.Item1).ToList();
+            var order = CameraSettings.Supported.Select(s => s.Code).ToList();
             // Codes missing from the supported list sort last, after every known setting, instead
             // of first with an index of -1.
-            wanted = wanted.OrderBy(w => { int i = order.IndexOf(w.Item1); return i < 0 ? int.MaxValue : i; })
+            wanted = wanted.OrderBy(w => { int i = order.IndexOf(w.Code); return i < 0 ? int.MaxValue : i; })
                            .ToList();
             CameraSettingsApply.IsEnabled = false;
             CameraSettingsStatus.Text = "Envoi des réglages à l'appareil…";
@@ -202,22 +202,22 @@ namespace NorlaZa.Borne
                 // Only failures come back: each entry pairs a setting code with the non-null
                 // result of ApplySetting, so an empty list means everything took.
                 var results = await _camera.RunOnCameraAsync(d => wanted
-                    .Select(w => new { Item1 = w.Item1, Item2 = d.ApplySetting(w.Item1, w.Item2) })
-                    .Where(r => r.Item2 != null).ToList()).ConfigureAwait(true);
+                    .Select(w => new { w.Code, Error = d.ApplySetting(w.Code, w.Value) })
+                    .Where(r => r.Error != null).ToList()).ConfigureAwait(true);
                 // Mémoriser ce qui a pris (pas les échecs) : les réglages seront
                 // remis à chaque branchement.
                 foreach (var w in wanted)
                 {
                     // A setting is remembered only if it is absent from the failures; an earlier
                     // stored value for a failed setting is left as it was.
-                    if (!results.Any(x => x.Item1 == w.Item1))
-                        App.Config.ReglagesAppareil[w.Item1.ToString("X4")] = w.Item2;
+                    if (!results.Any(x => x.Code == w.Code))
+                        App.Config.ReglagesAppareil[w.Code.ToString("X4")] = w.Value;
                 }
                 App.TrySaveConfig();
                 CameraSettingsStatus.Text = results.Count == 0
                     ? "Réglages appliqués et mémorisés ✓ (remis à chaque branchement de l'appareil)."
                     : "Appliqué sauf : " + string.Join(" · ", results.Select(
-                        x => CameraSettings.Name(x.Item1) + " – " + x.Item2));
+                        x => CameraSettings.Name(x.Code) + " – " + x.Error));
                 // Read again after applying, because the camera may change which values are
                 // allowed or writable once others are set.
                 var settings = await _camera.RunOnCameraAsync(d => d.ReadSettings())

@@ -16,7 +16,7 @@ namespace NorlaZa.Borne;
 public partial class TemplateEditorWindow : Window
 {
     private readonly TemplateConfig? _template;
-    private readonly TemplateConfig _t;
+    private readonly TemplateConfig _copy;
     private readonly string _eventName;
     private readonly string? _eventDate;
     private readonly string _work = Path.Combine(Path.GetTempPath(), "editeur-tirage-" + Guid.NewGuid().ToString("N"));
@@ -36,31 +36,31 @@ public partial class TemplateEditorWindow : Window
         Directory.CreateDirectory(_work);
         if (template != null)
         {
-            _t = JsonSerializer.Deserialize<TemplateConfig>(JsonSerializer.Serialize(template, Json.Options), Json.Options)!;
+            _copy = JsonSerializer.Deserialize<TemplateConfig>(JsonSerializer.Serialize(template, Json.Options), Json.Options)!;
             if (Directory.Exists(template.Dossier))
                 foreach (var file in Directory.GetFiles(template.Dossier))
                     File.Copy(file, Path.Combine(_work, Path.GetFileName(file)));
         }
         else
         {
-            _t = new TemplateConfig { Nom = "Nouveau tirage" };
-            _t.Photos.Add(new PhotoSlot { Largeur = _t.Largeur, Hauteur = _t.Hauteur });
+            _copy = new TemplateConfig { Nom = "Nouveau tirage" };
+            _copy.Photos.Add(new PhotoSlot { Largeur = _copy.Largeur, Hauteur = _copy.Hauteur });
             DeleteButton.Visibility = Visibility.Collapsed;
         }
-        _t.Dossier = _work;
+        _copy.Dossier = _work;
 
-        NameBox.Text = _t.Nom;
-        WidthBox.Text = _t.Largeur.ToString();
-        HeightBox.Text = _t.Hauteur.ToString();
-        (_t.Bandelette ? TypeStrip : _t.Panoramique ? TypePano : TypeStandard).IsChecked = true;
-        ColorBox.Text = _t.CouleurFond;
-        FondName.Text = _t.Fond ?? "aucune";
-        CadreName.Text = _t.Cadre ?? "aucun";
-        PhotosGrid.ItemsSource = _t.Photos;
-        TextsGrid.ItemsSource = _t.Textes;
-        ImagesGrid.ItemsSource = _t.Images;
-        HotFolderBox.Text = _t.DossierHotFolder ?? "";
-        HotFolderDirectBox.IsChecked = _t.HotFolderDirect;
+        NameBox.Text = _copy.Nom;
+        WidthBox.Text = _copy.Largeur.ToString();
+        HeightBox.Text = _copy.Hauteur.ToString();
+        (_copy.Bandelette ? TypeStrip : _copy.Panoramique ? TypePano : TypeStandard).IsChecked = true;
+        ColorBox.Text = _copy.CouleurFond;
+        FondName.Text = _copy.Fond ?? "aucune";
+        CadreName.Text = _copy.Cadre ?? "aucun";
+        PhotosGrid.ItemsSource = _copy.Photos;
+        TextsGrid.ItemsSource = _copy.Textes;
+        ImagesGrid.ItemsSource = _copy.Images;
+        HotFolderBox.Text = _copy.DossierHotFolder ?? "";
+        HotFolderDirectBox.IsChecked = _copy.HotFolderDirect;
 
         Loaded += async (_, _) => await RenderPreviewAsync();
         Closed += (_, _) =>
@@ -79,14 +79,14 @@ public partial class TemplateEditorWindow : Window
             StatusText.Text = "Format invalide : largeur et hauteur en pixels.";
             return false;
         }
-        _t.Nom = string.IsNullOrWhiteSpace(NameBox.Text) ? _t.Nom : NameBox.Text.Trim();
-        _t.Largeur = w;
-        _t.Hauteur = h;
-        _t.Bandelette = TypeStrip.IsChecked == true;
-        _t.Panoramique = TypePano.IsChecked == true;
-        _t.CouleurFond = ColorBox.Text.Trim();
-        _t.DossierHotFolder = string.IsNullOrWhiteSpace(HotFolderBox.Text) ? null : HotFolderBox.Text.Trim();
-        _t.HotFolderDirect = HotFolderDirectBox.IsChecked == true;
+        _copy.Nom = string.IsNullOrWhiteSpace(NameBox.Text) ? _copy.Nom : NameBox.Text.Trim();
+        _copy.Largeur = w;
+        _copy.Hauteur = h;
+        _copy.Bandelette = TypeStrip.IsChecked == true;
+        _copy.Panoramique = TypePano.IsChecked == true;
+        _copy.CouleurFond = ColorBox.Text.Trim();
+        _copy.DossierHotFolder = string.IsNullOrWhiteSpace(HotFolderBox.Text) ? null : HotFolderBox.Text.Trim();
+        _copy.HotFolderDirect = HotFolderDirectBox.IsChecked == true;
         return true;
     }
 
@@ -103,9 +103,9 @@ public partial class TemplateEditorWindow : Window
         {
             await Task.Run(() =>
             {
-                var sample = Enumerable.Range(1, Math.Max(1, _t.Photos.Count)).Select(i => SimulatedCamera.Render(900, 600, i * 2.7)).ToList();
+                var sample = Enumerable.Range(1, Math.Max(1, _copy.Photos.Count)).Select(i => SimulatedCamera.Render(900, 600, i * 2.7)).ToList();
                 Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                Compositor.Compose(_t, sample, false, file, null, null, "bas_droite", _eventName, _eventDate);
+                Compositor.Compose(_copy, sample, false, file, null, null, "bas_droite", _eventName, _eventDate);
             });
             if (IsLoaded) PreviewImage.Source = MainWindow.LoadBitmapFile(file, 900);
         }
@@ -129,14 +129,14 @@ public partial class TemplateEditorWindow : Window
     private void OnPickLayer(object sender, RoutedEventArgs e)
     {
         if (PickImage() is not { } name) return;
-        if ((string)((Button)sender).Tag == "Fond") FondName.Text = _t.Fond = name;
-        else CadreName.Text = _t.Cadre = name;
+        if ((string)((Button)sender).Tag == "Fond") FondName.Text = _copy.Fond = name;
+        else CadreName.Text = _copy.Cadre = name;
     }
 
     private void OnRemoveLayer(object sender, RoutedEventArgs e)
     {
-        if ((string)((Button)sender).Tag == "Fond") { _t.Fond = null; FondName.Text = "aucune"; }
-        else { _t.Cadre = null; CadreName.Text = "aucun"; }
+        if ((string)((Button)sender).Tag == "Fond") { _copy.Fond = null; FondName.Text = "aucune"; }
+        else { _copy.Cadre = null; CadreName.Text = "aucun"; }
     }
 
     private void OnAddImage(object sender, RoutedEventArgs e)
@@ -144,7 +144,7 @@ public partial class TemplateEditorWindow : Window
         if (PickImage() is not { } name) return;
         // Posée à 400 px de large, dans les proportions de l'image.
         var frame = BitmapFrame.Create(new Uri(Path.Combine(_work, name)), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
-        _t.Images.Add(new TemplateImage { Fichier = name, Largeur = 400, Hauteur = 400 * frame.PixelHeight / Math.Max(1, frame.PixelWidth) });
+        _copy.Images.Add(new TemplateImage { Fichier = name, Largeur = 400, Hauteur = 400 * frame.PixelHeight / Math.Max(1, frame.PixelWidth) });
         ImagesGrid.CommitEdit(DataGridEditingUnit.Row, true);
         ImagesGrid.Items.Refresh();
     }
@@ -164,7 +164,7 @@ public partial class TemplateEditorWindow : Window
             var folder = _template?.Dossier;
             if (string.IsNullOrEmpty(folder))
             {
-                var id = SessionStore.Slug(_t.Nom);
+                var id = SessionStore.Slug(_copy.Nom);
                 folder = Path.Combine(Paths.TemplatesDir, id);
                 var suffix = 2;
                 while (Directory.Exists(folder)) folder = Path.Combine(Paths.TemplatesDir, $"{id}-{suffix++}");
@@ -172,9 +172,9 @@ public partial class TemplateEditorWindow : Window
             Directory.CreateDirectory(folder);
             foreach (var file in Directory.GetFiles(_work).Where(f => Path.GetFileName(f) != "modele.json"))
                 File.Copy(file, Path.Combine(folder, Path.GetFileName(file)), true);
-            Json.Save(Path.Combine(folder, "modele.json"), _t);
+            Json.Save(Path.Combine(folder, "modele.json"), _copy);
             SavedId = Path.GetFileName(folder);
-            Log.Info($"Modèle « {_t.Nom} » enregistré ({SavedId}).");
+            Log.Info($"Modèle « {_copy.Nom} » enregistré ({SavedId}).");
             Close();
         }
         catch (Exception ex)
@@ -186,7 +186,7 @@ public partial class TemplateEditorWindow : Window
 
     private void OnDelete(object sender, RoutedEventArgs e)
     {
-        if (MessageBox.Show(this, $"Supprimer le tirage « {_t.Nom} » ?", "Éditeur de tirage",
+        if (MessageBox.Show(this, $"Supprimer le tirage « {_copy.Nom} » ?", "Éditeur de tirage",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         DeleteRequested = true;
         Close();
