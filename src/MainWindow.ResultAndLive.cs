@@ -90,13 +90,13 @@ public partial class MainWindow
             {
                 // Ceiling keeps the number on screen from showing 0 while time is still left. For
                 // example, 3.2 s elapsed gives ceil(6.8) = 7.
-                int left10 = (int)Math.Ceiling(10 - (DateTime.UtcNow - _filterPickedAt).TotalSeconds);
-                if (left10 <= 0)
+                int secondsLeft = (int)Math.Ceiling(10 - (DateTime.UtcNow - _filterPickedAt).TotalSeconds);
+                if (secondsLeft <= 0)
                 {
                     break;
                 }
 
-                ResultHint.Text = $"Impression dans {left10} s… Pas satisfait ? Recommencez !";
+                ResultHint.Text = $"Impression dans {secondsLeft} s… Pas satisfait ? Recommencez !";
                 // The loop wakes at least once a second to redraw the remaining time, and returns
                 // at once when a button completes _resultChoice.
                 await Task.WhenAny(_resultChoice.Task, Task.Delay(1000));

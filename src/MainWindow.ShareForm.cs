@@ -18,7 +18,7 @@ namespace NorlaZa.Borne;
 
 public partial class MainWindow
 {
-    private Sharing.Creation? _creation;
+    private Creation? _creation;
     private bool _shareBusy;
     private TaskCompletionSource<int>? _formAction;   // "Envoyer" / "Annuler"
     private FormStep? _step;
@@ -61,8 +61,8 @@ public partial class MainWindow
             if (channel == "email") steps.Add(new FormStep { Id = "_email", Label = "Votre adresse email", Type = "email", Required = true });
             if (channel == "sms") steps.Add(new FormStep { Id = "_telephone", Label = "Votre numéro de portable", Type = "telephone", Required = true });
             if (wantsQuestionnaire)
-                foreach (var qu in q.Questions)
-                    steps.Add(new FormStep { Id = qu.Id, Label = qu.Libelle, Type = qu.Type, Required = qu.Obligatoire, Options = qu.Options, IsQuestion = true });
+                foreach (var question in q.Questions)
+                    steps.Add(new FormStep { Id = question.Id, Label = question.Libelle, Type = question.Type, Required = question.Obligatoire, Options = question.Options, IsQuestion = true });
             // The consent step is always last; RunWizardAsync filters it out of the field list and
             // validates it separately, after every field passes.
             steps.Add(new FormStep { Id = "_consentement", Label = "Avant d'envoyer", Type = "consentement" });
@@ -158,7 +158,7 @@ public partial class MainWindow
     /// <summary>
     /// Shows the codes: the online album, and the venue Wi-Fi + the address used on that Wi-Fi.
     /// </summary>
-    private void ShowQr(Sharing.Creation creation, EventConfig ev)
+    private void ShowQr(Creation creation, EventConfig ev)
     {
         // Calling this again for an already shared creation is expected to return its existing
         // token.
@@ -264,18 +264,18 @@ public partial class MainWindow
 
                 // Only the first invalid field, in form order, is reported. Focus moves to it only
                 // when it takes typed input.
-                var bad = _formSteps.Select(st => (St: st, E: Validate(st))).FirstOrDefault(x => x.E != null);
-                if (bad.St != null)
+                var bad = _formSteps.Select(st => (Step: st, Error: Validate(st))).FirstOrDefault(x => x.Error != null);
+                if (bad.Step != null)
                 {
-                    FormError.Text = bad.St.Label + " : " + bad.E;
-                    if (IsTextField(bad.St)) _step = bad.St;
+                    FormError.Text = bad.Step.Label + " : " + bad.Error;
+                    if (IsTextField(bad.Step)) _step = bad.Step;
                     RenderFields();
                     continue;
                 }
                 // An empty step of type consentement triggers the consent check on the current
                 // toggle values.
-                string? cerr = Validate(new FormStep { Type = "consentement" });
-                if (cerr != null) { FormError.Text = cerr; continue; }
+                string? consentError = Validate(new FormStep { Type = "consentement" });
+                if (consentError != null) { FormError.Text = consentError; continue; }
                 break;
             }
             return true;
@@ -464,20 +464,20 @@ public partial class MainWindow
             (channel == "qr" ? "" :
             "Vos coordonnées servent uniquement à vous envoyer votre création (" +
             (channel == "email" && App.Config.Partage.UsesSmtp ? "envoi depuis notre messagerie" : "envoi par notre prestataire Brevo") + "). ") +
-            (withQuestionnaire ? "Vos réponses ne sont transmises à " + organisateur + $" que si vous cochez la case correspondante. " : "") +
+            (withQuestionnaire ? "Vos réponses ne sont transmises à " + organisateur + " que si vous cochez la case correspondante. " : "") +
             $"Conservation : {days} jours sur la borne, puis effacement ; votre création reste en ligne {albumDays} jours (hébergement Infomaniak). " +
             (ShareService.GalleryLink(ev) is not null ? "Elle figure aussi dans la galerie privée de l'événement, visible par les personnes qui en ont le lien ; vous pouvez l'en retirer depuis votre lien personnel. " : "") +
             "Accès, rectification, effacement : " + ev.Rgpd.ContactDroits +
             ". Vous pouvez aussi saisir la CNIL (cnil.fr).";
 
         // Scannable link to the privacy page; falls back to the album's confidentialite.php when none is configured.
-        string? proofUrl = ev.Rgpd.UrlConfidentialite;
+        string? privacyUrl = ev.Rgpd.UrlConfidentialite;
         // The fallback is only used when an album base URL is set. With neither URL, the privacy
         // QR box is hidden.
-        if (string.IsNullOrWhiteSpace(proofUrl) && Cfg.Partage.AlbumBaseUrl().Length > 0)
-            proofUrl = Cfg.Partage.AlbumBaseUrl() + "confidentialite.php";
-        PrivacyQrBox.Visibility = string.IsNullOrWhiteSpace(proofUrl) ? Visibility.Collapsed : Visibility.Visible;
-        if (!string.IsNullOrWhiteSpace(proofUrl)) PrivacyQrImage.Source = QrBitmap(proofUrl);
+        if (string.IsNullOrWhiteSpace(privacyUrl) && Cfg.Partage.AlbumBaseUrl().Length > 0)
+            privacyUrl = Cfg.Partage.AlbumBaseUrl() + "confidentialite.php";
+        PrivacyQrBox.Visibility = string.IsNullOrWhiteSpace(privacyUrl) ? Visibility.Collapsed : Visibility.Visible;
+        if (!string.IsNullOrWhiteSpace(privacyUrl)) PrivacyQrImage.Source = QrBitmap(privacyUrl);
 
         FormSendButton.Content = channel == "qr" ? "Afficher mon QR code" : "Envoyer";
         UpdateSendButton();

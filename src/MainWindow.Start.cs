@@ -326,7 +326,7 @@ public partial class MainWindow
                 Source = File.Exists(thumb) ? LoadBitmapFile(thumb, 700) : null,
                 Height = large ? 360 : 280,
                 MaxWidth = large ? 470 : 360,
-                Stretch = System.Windows.Media.Stretch.Uniform,
+                Stretch = Stretch.Uniform,
                 Margin = new Thickness(0, 0, 0, 20),
             });
             var title = new TextBlock
@@ -361,15 +361,13 @@ public partial class MainWindow
                 Margin = new Thickness(16),
                 Content = content,
             };
-            // The loop variable is copied so each card's handler completes with its own template.
-            var chosen = template;
             card.Click += (_, _) =>
             {
                 // Taps within 600 ms of the screen appearing are ignored, so the tap that opened
                 // the screen cannot also pick a card.
                 if (!ChoiceTooSoon)
                 {
-                    _templateChosen?.TrySetResult(chosen);
+                    _templateChosen?.TrySetResult(template);
                 }
             };
             TemplateChoices.Children.Add(card);
@@ -420,7 +418,7 @@ public partial class MainWindow
         var all = TemplateConfig.LoadAll();
         // If the event's template cannot be found, a plain full-frame layout is used so sessions
         // can still run.
-        _template = all.FirstOrDefaultById(_event.Modele) ?? FallbackTemplate();
+        _template = all.ByIdOrFirst(_event.Modele) ?? FallbackTemplate();
         LoadOfferedTemplates(all);
         _store = new SessionStore(_event);
         ComptoirFeed.SetEvent(_store.EventFolder, _event);
@@ -434,8 +432,8 @@ public partial class MainWindow
         var imagePath = EventConfig.AssetPath(_event.Accueil.Image);
         AttractImage.Source = imagePath != null ? LoadBitmapFile(imagePath, 2560) : null;
         AttractImage.Stretch = _event.Accueil.Ajustement == "entiere"
-            ? System.Windows.Media.Stretch.Uniform
-            : System.Windows.Media.Stretch.UniformToFill;
+            ? Stretch.Uniform
+            : Stretch.UniformToFill;
         // The welcome texts are hidden only when an image is shown and the event does not ask for
         // texts on top of it.
         AttractTexts.Visibility = imagePath != null && !_event.Accueil.TextesSurImage

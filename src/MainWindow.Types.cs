@@ -87,7 +87,7 @@ public partial class MainWindow
 
 internal static class TemplateListExtensions
 {
-    public static TemplateConfig FirstOrDefaultById(this IReadOnlyList<TemplateConfig> list, string? id)
+    public static TemplateConfig ByIdOrFirst(this IReadOnlyList<TemplateConfig> list, string? id)
     {
         // An empty list yields null despite the non-nullable return type, so callers must check
         // for it.

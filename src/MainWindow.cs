@@ -293,18 +293,15 @@ public partial class MainWindow
                 variants.Ready[filter.Id] = Task.Run(() => { File.Copy(composite, file, true); return true; });
                 continue;
             }
-            // A per-iteration copy is captured for the lambda so that logging uses this filter's
-            // name.
-            var f = filter;
             variants.Ready[filter.Id] = Task.Run(async () =>
             {
                 await gate.WaitAsync();
                 try
                 {
-                    Compositor.Compose(template, photos, mirror, file, f, stamp, stampPosition, eventName, eventDate);
+                    Compositor.Compose(template, photos, mirror, file, filter, stamp, stampPosition, eventName, eventDate);
                     return true;
                 }
-                catch (Exception ex) { Log.Warn("Filtre " + f.Nom + " impossible : " + ex.Message); return false; }
+                catch (Exception ex) { Log.Warn("Filtre " + filter.Nom + " impossible : " + ex.Message); return false; }
                 finally { gate.Release(); }
             });
         }
@@ -343,10 +340,10 @@ public partial class MainWindow
             var card = new StackPanel { Width = 150 };
             var thumb = new Border { Height = 100, CornerRadius = new CornerRadius(12), ClipToBounds = true, Background = new SolidColorBrush(Color.FromRgb(230, 236, 236)) };
             thumb.Child = ok
-                ? new Image { Source = LoadBitmapFile(v.Files[filter.Id], 220), Stretch = System.Windows.Media.Stretch.UniformToFill }
-                : new TextBlock { Text = "…", FontSize = 40, FontWeight = FontWeights.Black, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = System.Windows.VerticalAlignment.Center, Foreground = Brushes.Gray };
+                ? new Image { Source = LoadBitmapFile(v.Files[filter.Id], 220), Stretch = Stretch.UniformToFill }
+                : new TextBlock { Text = "…", FontSize = 40, FontWeight = FontWeights.Black, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center, Foreground = Brushes.Gray };
             card.Children.Add(thumb);
-            var name = new TextBlock { Text = filter.Nom, FontSize = 24, FontWeight = FontWeights.ExtraBold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
+            var name = new TextBlock { Text = filter.Nom, FontSize = 24, FontWeight = FontWeights.ExtraBold, HorizontalAlignment = HorizontalAlignment.Center, Margin = new Thickness(0, 6, 0, 0) };
             name.SetResourceReference(TextBlock.ForegroundProperty, "TextBrush");
             card.Children.Add(name);
             var frame = new Border
@@ -556,7 +553,7 @@ public partial class MainWindow
             if (_caret is not null)
                 _caret.Opacity = _caret.Opacity > 0.5 ? 0 : 1; // curseur du champ actif
             // Formulaire d'adresse abandonné : la séance se termine seule.
-            if (_formAction is not null && DateTime.UtcNow - _lastActivity > TimeSpan.FromSeconds(90))
+            if (_formAction is not null && DateTime.UtcNow - _lastActivity > TimeSpan.FromSeconds(FormInactivitySeconds))
                 _formAction.TrySetResult(0);
         };
 

@@ -87,7 +87,7 @@ public partial class MainWindow : Window, IRemoteHost
     private bool _usbPending;
     private TaskCompletionSource<TemplateConfig> _templateChosen;
     public string LastPhotoPath { get; private set; }
-    private static string CreditFile => System.IO.Path.Combine(NorlaZa.Borne.Core.Paths.Root, "credit.json");
+    private static string CreditFile => Path.Combine(Paths.Root, "credit.json");
     private bool PaidCredit => CreditCents > 0;
 
     /// <summary>Code discret d'une nouvelle séance, si l'événement l'active et qu'un album en ligne est configuré.</summary>
@@ -371,11 +371,10 @@ public partial class MainWindow : Window, IRemoteHost
     {
         // Only the shortfall is charged: a 500-cent format with 300 cents of credit asks for 200
         // cents.
-        int price = PriceFor(format) - CreditCents;
-        if (price <= 0)
+        var amount = PriceFor(format) - CreditCents;
+        if (amount <= 0)
             return true;                    // crédit suffisant : séance offerte
         _paying = true;
-        var amount = price;
         var terminal = Terminal;
         PaymentPrice.Text = Euros(amount);
         PaymentWhat.Text = PaidCredit ? $"complément pour : {Label(format)}" : $"la séance « {Label(format)} »";
