@@ -210,7 +210,7 @@ public partial class OperatorWindow
         if (MessageBox.Show(this, "Remplacer l'événement en cours par l'événement de démonstration ?", "Espace opérateur", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         try
         {
-            // force: true replaces the current event; the window closes only when the install
+            // overwrite: true replaces the current event; the window closes only when the install
             // succeeds, otherwise the error is shown and it stays open.
             DefaultAssets.Install(overwrite: true);
             Close();

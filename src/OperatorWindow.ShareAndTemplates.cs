@@ -47,7 +47,7 @@ public partial class OperatorWindow
         if (ShareService.IsValidEmail(SenderEmail.Text)) sharing.ExpediteurEmail = SenderEmail.Text.Trim();
         if (SenderName.Text.Trim().Length > 0) sharing.ExpediteurNom = SenderName.Text.Trim();
         // Only letters and digits are kept, capped at 11 characters; for example "Evvi-To Borne
-        // 2024" becomes "NorlaZaBorne". If nothing is left, the previous sender stays.
+        // 2024" becomes "EvviToBorne". If nothing is left, the previous sender stays.
         string sms = new(SmsSender.Text.Where(char.IsLetterOrDigit).ToArray());
         if (sms.Length > 0) sharing.ExpediteurSms = sms.Length > 11 ? sms[..11] : sms;
 
