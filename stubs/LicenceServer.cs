@@ -4,7 +4,6 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
-using NorlaZa.Borne.Tests.Stubs;
 
 namespace NorlaZa.Borne.Stubs;
 

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using NorlaZa.Borne.Core;
 using NorlaZa.Borne.Sharing;
-using NorlaZa.Borne.Tests.Stubs;
+using NorlaZa.Borne.Stubs;
 
 namespace NorlaZa.Borne.Tests;
 

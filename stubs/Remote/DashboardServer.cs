@@ -9,7 +9,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
-using NorlaZa.Borne.Tests.Stubs;
 
 namespace NorlaZa.Borne.Stubs;
 

@@ -5,7 +5,7 @@ using System.Net;
 using System.Text.Json.Nodes;
 using MimeKit;
 
-namespace NorlaZa.Borne.Tests.Stubs;
+namespace NorlaZa.Borne.Stubs;
 
 public sealed class AlbumStub : LoopbackHttpStub
 {

@@ -8,7 +8,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json.Nodes;
 
-namespace NorlaZa.Borne.Tests.Stubs;
+namespace NorlaZa.Borne.Stubs;
 
 public sealed class FalStub : LoopbackHttpStub
 {
